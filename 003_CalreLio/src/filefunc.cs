@@ -657,7 +657,7 @@ namespace CalreLio
 						directContent.AddTemplate(importedPage, 0f, 0f);
 						directContent.BeginText();
 						directContent.SetFontAndSize(baseFont, 10f);
-						directContent.SetColorFill(iTextSharp.text.Color.RED);
+						directContent.SetColorFill(iTextSharp.text.BaseColor.Red);
 						directContent.ShowTextAligned(0, signature, 40f, document.PageSize.Height - 10f, 0f);
 						directContent.EndText();
 					}

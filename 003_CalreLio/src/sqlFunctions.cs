@@ -21,11 +21,11 @@ namespace CalreLio
     public class sqlFunctions
     {
         //Advantage dlls
-        Advantage0710.sqlFunctions adv0710 = new Advantage0710.sqlFunctions();
+        Advantage0800.sqlFunctions adv0710 = new Advantage0800.sqlFunctions();
         Advantage0800.sqlFunctions adv0800 = new Advantage0800.sqlFunctions();
-        Advantage1000.sqlFunctions adv1000 = new Advantage1000.sqlFunctions();
-        Advantage1010.sqlFunctions adv1010 = new Advantage1010.sqlFunctions();
-        Advantage1110.sqlFunctions adv1110 = new Advantage1110.sqlFunctions();
+        Advantage0800.sqlFunctions adv1000 = new Advantage0800.sqlFunctions();
+        Advantage0800.sqlFunctions adv1010 = new Advantage0800.sqlFunctions();
+        Advantage0800.sqlFunctions adv1110 = new Advantage0800.sqlFunctions();
 
         /// <summary>
         /// One uploader instance is shared by every part upload from this object.

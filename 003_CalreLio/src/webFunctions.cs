@@ -332,6 +332,13 @@ namespace CalreLio
                             logging.UpdateLogError("Set timer setting - " + exc.ToString());
                         }
 
+                        // the agent's own bucket, sub-bucket and region
+                        JObject ja_settings = JObject.Parse(callApi(gv, "get_ja_settings", gv.apiSecretKey, ""));
+                        gv.AWS_BUCKET = decodeString(ja_settings["response"][0]["aws_bucket"].ToString());
+                        gv.AWS_SUB_BUCKET = decodeString(ja_settings["response"][0]["aws_sub_bucket"].ToString());
+                        gv.AWS_region_name = decodeString(ja_settings["response"][0]["aws_region_name"].ToString());
+                        gv.AWS_REGION = Amazon.RegionEndpoint.GetBySystemName(gv.AWS_region_name);
+
                         gv.SFTPHost = decodeString(jobj["response"][0]["feed_sftp_host"].ToString());
                         gv.SFTPPort = decodeString(jobj["response"][0]["feed_sftp_port"].ToString());
                         gv.SFTPUsername = decodeString(jobj["response"][0]["feed_sftp_username"].ToString());

@@ -9,6 +9,8 @@ using Advantage.Data.Provider;
 using Pervasive.Data.SqlClient;
 using Npgsql;
 using Oracle.ManagedDataAccess.Client;
+using api = ROI_Helper.JumpStartClient;
+using log = ROI_Helper.ErrorLog;
 
 namespace DatabaseAccess
 {
