@@ -10,6 +10,17 @@ namespace Enterprise.Tests
         public static readonly string root = find_root();
         public static readonly string bin = Path.Combine(root, "bin");
 
+        /// <summary>
+        /// The test host under Mono, like mono-service, gives a base directory without the
+        /// trailing separator that CalreLio's paths expect.
+        /// </summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void fix_base_directory()
+        {
+            AppDomainSetup setup = (AppDomainSetup)typeof(AppDomain).GetProperty("SetupInformationNoCopy", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)?.GetValue(AppDomain.CurrentDomain);
+            if (setup != null && !setup.ApplicationBase.EndsWith(Path.DirectorySeparatorChar.ToString())) { setup.ApplicationBase += Path.DirectorySeparatorChar; }
+        }
+
         static string find_root()
         {
             string dir = AppDomain.CurrentDomain.BaseDirectory;
@@ -32,10 +43,60 @@ namespace Enterprise.Tests
             }
         }
 
-        /// <summary>Runs a statement on the MariaDB database emr.</summary>
-        public static void mariadb(string sql)
+        /// <summary>Settings as the API stand-in gives them, for the engine named.</summary>
+        public static QualeRo.GVariables gv(string db_type = "MYSQL")
         {
-            ProcessStartInfo psi = new ProcessStartInfo("mysql", "-uagent -pagentpw -h127.0.0.1 emr");
+            QualeRo.GVariables gv = new QualeRo.GVariables();
+            gv.DBtype = db_type;
+            gv.DataSource = "127.0.0.1";
+            gv.DataSourcePort = db_type.StartsWith("POSTGRESQL") ? "5432" : "3306";
+            gv.DBname = db_type.StartsWith("ADVANTAGEDB") ? @"\\emrserver\data\emr.add" : "emr";
+            gv.DBUsername = "agent";
+            gv.DBPassword = "agentpw";
+            gv.AWS_ACCESS_KEY = gv.AWS_SECRET_KEY = gv.AWS_SESSION_TOKEN = "testing";
+            gv.AWS_BUCKET = "agent-bucket";
+            gv.AWS_SUB_BUCKET = "agent1";
+            gv.AWS_region_name = "us-east-1";
+            gv.processFolder = Path.Combine(Path.GetTempPath(), "jumpagent-tests", Guid.NewGuid().ToString("N")) + "/";
+            Directory.CreateDirectory(gv.processFolder);
+            return gv;
+        }
+
+        /// <summary>The S3 stand-in, as the agent reaches it.</summary>
+        public static Amazon.S3.AmazonS3Client s3()
+        {
+            return new Amazon.S3.AmazonS3Client("testing", "testing", "testing", Amazon.RegionEndpoint.USEast1);
+        }
+
+        /// <summary>Puts a text object into the S3 stand-in, making the bucket when it is new.</summary>
+        public static void s3_put(string bucket, string key, string text)
+        {
+            using (var client = s3())
+            {
+                client.PutBucket(bucket);
+                client.PutObject(new Amazon.S3.Model.PutObjectRequest { BucketName = bucket, Key = key, ContentBody = text });
+            }
+        }
+
+        /// <summary>The keys under a prefix in the S3 stand-in.</summary>
+        public static System.Collections.Generic.List<string> s3_keys(string bucket, string prefix)
+        {
+            using (var client = s3())
+            {
+                client.PutBucket(bucket);
+                return client.ListObjects(new Amazon.S3.Model.ListObjectsRequest { BucketName = bucket, Prefix = prefix }).S3Objects.ConvertAll(o => o.Key);
+            }
+        }
+
+        /// <summary>Runs a statement on the MariaDB database emr.</summary>
+        public static void mariadb(string sql) { feed("mysql", "-uagent -pagentpw -h127.0.0.1 emr", sql); }
+
+        /// <summary>Runs a statement on the PostgreSQL database emr.</summary>
+        public static void psql(string sql) { feed("psql", "-q postgresql://agent:agentpw@127.0.0.1/emr", sql); }
+
+        static void feed(string program, string args, string sql)
+        {
+            ProcessStartInfo psi = new ProcessStartInfo(program, args);
             psi.UseShellExecute = false;
             psi.RedirectStandardInput = true;
             using (Process p = Process.Start(psi))
@@ -46,4 +107,10 @@ namespace Enterprise.Tests
             }
         }
     }
+}
+
+namespace System.Runtime.CompilerServices
+{
+    [AttributeUsage(AttributeTargets.Method)]
+    sealed class ModuleInitializerAttribute : Attribute { }
 }

@@ -329,7 +329,7 @@ namespace CalreLio
             {
                 // The connection string sets CommandTimeout to 3600, but the command-level timeout
                 // set below takes its place for this command.
-                connStr = "Server=" + gv.DataSource + ";Port=" + gv.DataSourcePort + ";User Id= " + gv.DBUsername + ";Password=" + gv.DBPassword + ";Database=" + gv.DBname + ";CommandTimeout=3600;Pooling=false;SSL=true;SslMode=Require;";
+                connStr = "Server=" + gv.DataSource + ";Port=" + gv.DataSourcePort + ";User Id= " + gv.DBUsername + ";Password=" + gv.DBPassword + ";Database=" + gv.DBname + ";CommandTimeout=3600;Pooling=false;SslMode=Require;Trust Server Certificate=true;";
             }
             else
             {
@@ -385,10 +385,7 @@ namespace CalreLio
                         conn.Open();
                         cmd.ExecuteNonQuery();
                         conn.Close();
-                        // The literal is quoted as 'result', which PostgreSQL reads as a string,
-                        // not an identifier. The column name therefore depends on the server's
-                        // handling of that text.
-                        NpgsqlDataAdapter dAdapter = new NpgsqlDataAdapter("SELECT 'true' AS 'result'", conn);
+                        NpgsqlDataAdapter dAdapter = new NpgsqlDataAdapter("SELECT 'true' AS result", conn);
                         dAdapter.Fill(ds);
                     }
                 }
@@ -1188,7 +1185,7 @@ namespace CalreLio
             string connStr = "";
             if (ssl_enable)
             {
-                connStr = "Server=" + gv.DataSource + ";Port=" + gv.DataSourcePort + ";User Id= " + gv.DBUsername + ";Password=" + gv.DBPassword + ";Database=" + gv.DBname + ";CommandTimeout=3600;Pooling=false;SSL=true;SslMode=Require;";
+                connStr = "Server=" + gv.DataSource + ";Port=" + gv.DataSourcePort + ";User Id= " + gv.DBUsername + ";Password=" + gv.DBPassword + ";Database=" + gv.DBname + ";CommandTimeout=3600;Pooling=false;SslMode=Require;Trust Server Certificate=true;";
             }
             else
             {

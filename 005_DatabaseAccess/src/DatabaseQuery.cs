@@ -237,7 +237,7 @@ namespace DatabaseAccess
 			{
 				// The connection string sets a 3600-second default, but the CommandTimeout set on
 				// the command below replaces it for this command.
-				myConnectionString = "Server=" + conn_info.data_source + ";Port=" + conn_info.data_source_port + ";User Id= " + conn_info.db_username + ";Password=" + conn_info.db_password + ";Database=" + conn_info.db_name + ";CommandTimeout=3600;Pooling=false;SSL=true;SslMode=Require;";
+				myConnectionString = "Server=" + conn_info.data_source + ";Port=" + conn_info.data_source_port + ";User Id= " + conn_info.db_username + ";Password=" + conn_info.db_password + ";Database=" + conn_info.db_name + ";CommandTimeout=3600;Pooling=false;SslMode=Require;Trust Server Certificate=true;";
 			}
 			else
 			{
@@ -296,7 +296,7 @@ namespace DatabaseAccess
 						command.ExecuteNonQuery();
 						connection.Close();
 
-						NpgsqlDataAdapter _adp = new NpgsqlDataAdapter("SELECT 'true' AS 'result'", connection);
+						NpgsqlDataAdapter _adp = new NpgsqlDataAdapter("SELECT 'true' AS result", connection);
 						_adp.Fill(ds);
 					}
 				}

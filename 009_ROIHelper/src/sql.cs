@@ -485,7 +485,7 @@ namespace ROI_Helper
 
             if (ssl_enable)
             {
-                connectionString = "Server=" + conn_info.data_source + ";Port=" + conn_info.data_source_port + ";User Id= " + conn_info.db_username + ";Password=" + conn_info.db_password + ";Database=" + conn_info.db_name + ";CommandTimeout=3600;Pooling=false;SSL=true;SslMode=Require;";
+                connectionString = "Server=" + conn_info.data_source + ";Port=" + conn_info.data_source_port + ";User Id= " + conn_info.db_username + ";Password=" + conn_info.db_password + ";Database=" + conn_info.db_name + ";CommandTimeout=3600;Pooling=false;SslMode=Require;Trust Server Certificate=true;";
             }
             else
             {
