@@ -88,6 +88,45 @@ namespace Enterprise.Tests
             }
         }
 
+        /// <summary>
+        /// Starts a service as mono-service does, from its own folder, recording what it hands to
+        /// the cmd.exe stand-in in cmd_record; returns its lock file, which holds its process id.
+        /// </summary>
+        public static string start_service(string folder, string exe, string cmd_record)
+        {
+            string lock_file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".lock");
+            ProcessStartInfo psi = new ProcessStartInfo("mono", "/usr/lib/mono/4.5/mono-service.exe -l:" + lock_file + " \"" + exe + "\"");
+            psi.UseShellExecute = false;
+            psi.WorkingDirectory = folder;
+            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+            psi.EnvironmentVariables["CMD_EXE_RECORD"] = cmd_record;
+            psi.EnvironmentVariables["PATH"] = Path.Combine(root, "stubs") + ":" + psi.EnvironmentVariables["PATH"];
+            Process.Start(psi);
+            return lock_file;
+        }
+
+        /// <summary>Stops a service as its users do, with a TERM signal to the process in its lock file.</summary>
+        public static void stop_service(string lock_file)
+        {
+            if (File.Exists(lock_file))
+            {
+                Process.Start("kill", File.ReadAllText(lock_file).Trim()).WaitForExit();
+            }
+        }
+
+        /// <summary>Waits, up to seconds, for the condition.</summary>
+        public static bool wait_for(Func<bool> condition, int seconds)
+        {
+            for (int i = 0; i < seconds * 2; i++)
+            {
+                try { if (condition()) { return true; } } catch (Exception) { }
+                System.Threading.Thread.Sleep(500);
+            }
+            return condition();
+        }
+
+        public static string read(string path) { return File.Exists(path) ? File.ReadAllText(path) : ""; }
+
         /// <summary>Runs a statement on the MariaDB database emr.</summary>
         public static void mariadb(string sql) { feed("mysql", "-uagent -pagentpw -h127.0.0.1 emr", sql); }
 
