@@ -127,6 +127,15 @@ namespace Enterprise.Tests
 
         public static string read(string path) { return File.Exists(path) ? File.ReadAllText(path) : ""; }
 
+        /// <summary>What the JumpStart API stand-in has been sent, one JSON object a request.</summary>
+        public static System.Collections.Generic.List<Newtonsoft.Json.Linq.JObject> api_calls()
+        {
+            string path = Path.Combine(Environment.GetEnvironmentVariable("JUMPAGENT_CI_STATE") ?? "/tmp/jumpagent-ci", "api_calls.jsonl");
+            return new System.Collections.Generic.List<Newtonsoft.Json.Linq.JObject>(Array.ConvertAll(File.ReadAllLines(path), Newtonsoft.Json.Linq.JObject.Parse));
+        }
+
+        public const string api = "http://127.0.0.1:8680/jumpagent";
+
         /// <summary>Runs a statement on the MariaDB database emr.</summary>
         public static void mariadb(string sql) { feed("mysql", "-uagent -pagentpw -h127.0.0.1 emr", sql); }
 
