@@ -107,12 +107,16 @@ namespace Enterprise.Tests
         {
             var gv = Env.gv();
             var sql = new sqlFunctions();
-            int now = Convert.ToInt32(DateTime.Now.ToString("HHmm"));
+            DateTime now = DateTime.Now;
+            bool later_today = now.AddHours(2).Date == now.Date;
 
             gv.timeout_lifted_start_h = 0; gv.timeout_lifted_end_h = 2359;
             Assert.True(sql.isTimeoutLifted(gv));
-            gv.timeout_lifted_start_h = now <= 2300 ? now + 30 : 0; gv.timeout_lifted_end_h = now >= 100 ? now - 30 : 2359;
-            Assert.Equal(now > 2300 || now < 100, sql.isTimeoutLifted(gv));
+            gv.timeout_lifted_start_h = 1201; gv.timeout_lifted_end_h = 1200;
+            Assert.True(sql.isTimeoutLifted(gv));
+            gv.timeout_lifted_start_h = Convert.ToInt32(now.AddHours(later_today ? 1 : -2).ToString("HHmm"));
+            gv.timeout_lifted_end_h = Convert.ToInt32(now.AddHours(later_today ? 2 : -1).ToString("HHmm"));
+            Assert.False(sql.isTimeoutLifted(gv));
         }
     }
 }

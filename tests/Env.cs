@@ -10,17 +10,6 @@ namespace Enterprise.Tests
         public static readonly string root = find_root();
         public static readonly string bin = Path.Combine(root, "bin");
 
-        /// <summary>
-        /// The test host under Mono, like mono-service, gives a base directory without the
-        /// trailing separator that CalreLio's paths expect.
-        /// </summary>
-        [System.Runtime.CompilerServices.ModuleInitializer]
-        internal static void fix_base_directory()
-        {
-            AppDomainSetup setup = (AppDomainSetup)typeof(AppDomain).GetProperty("SetupInformationNoCopy", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)?.GetValue(AppDomain.CurrentDomain);
-            if (setup != null && !setup.ApplicationBase.EndsWith(Path.DirectorySeparatorChar.ToString())) { setup.ApplicationBase += Path.DirectorySeparatorChar; }
-        }
-
         static string find_root()
         {
             string dir = AppDomain.CurrentDomain.BaseDirectory;
@@ -153,6 +142,23 @@ namespace Enterprise.Tests
                 p.StandardInput.Close();
                 p.WaitForExit();
             }
+        }
+    }
+}
+
+namespace Enterprise.Tests
+{
+    static class BaseDirectory
+    {
+        /// <summary>
+        /// The test host under Mono, like mono-service, gives a base directory without the
+        /// trailing separator that CalreLio's paths expect.
+        /// </summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void fix_base_directory()
+        {
+            AppDomainSetup setup = (AppDomainSetup)typeof(AppDomain).GetProperty("SetupInformationNoCopy", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)?.GetValue(AppDomain.CurrentDomain);
+            if (setup != null && !setup.ApplicationBase.EndsWith(Path.DirectorySeparatorChar.ToString())) { setup.ApplicationBase += Path.DirectorySeparatorChar; }
         }
     }
 }

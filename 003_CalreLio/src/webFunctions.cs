@@ -128,6 +128,8 @@ namespace CalreLio
             {
                 response = "FAILED";
             }
+            // hands the connection back for the next call
+            obj.Close();
 
             return response;
         }

@@ -109,6 +109,7 @@ namespace ROI_Helper
                 Stream dataStream = response.GetResponseStream();
                 StreamReader reader = new StreamReader(dataStream);
                 responseFromServer = reader.ReadToEnd();
+                response.Close();
             }
             catch (Exception err)
             {
