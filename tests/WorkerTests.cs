@@ -70,5 +70,15 @@ namespace Enterprise.Tests
                 Assert.True(Env.wait_for(() => Env.s3_keys("exports", sub_bucket).Count == 1, 10));
             }
         }
+
+        [Fact]
+        public void After_failures_the_retry_delay_grows_exponentially_from_a_minute()
+        {
+            var delay = typeof(worker).GetMethod("exponential_backoff_delay", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            using (worker w = start(Env.gv(), "q", "exports", Guid.NewGuid().ToString("N")))
+            {
+                Assert.Equal(new object[] { 60001, 60002, 60004, 60008 }, new[] { 1, 2, 3, 4 }.Select(n => delay.Invoke(w, new object[] { n })));
+            }
+        }
     }
 }

@@ -222,7 +222,7 @@ namespace CalreLio
             int interval = 0;
             try
             {
-                interval = 60000 + (2 ^ (number_of_times - 1)); //60 seconds
+                interval = 60000 + (int)Math.Pow(2, number_of_times - 1); //60 seconds
             }
             catch (Exception ex)
             {
