@@ -18,7 +18,6 @@ namespace Enterprise.Tests
             gv.apiSecretKey = "agent-key-1";
             gv.client_id = "21";
             gv.AWS_SUB_BUCKET = Guid.NewGuid().ToString("N");
-            Env.s3_keys(gv.AWS_BUCKET, "");
             return gv;
         }
 

@@ -17,7 +17,6 @@ namespace Enterprise.Tests
             gv.jumpConnectAddress = Env.api.Replace("jumpagent", "jumpconnect");
             string doc = gv.processFolder + "scan.pdf";
             File.WriteAllText(doc, "document body");
-            Env.s3_keys(gv.s3_doc_bucket, "");
             Env.mariadb("CREATE TABLE IF NOT EXISTS ng_docs (client_id INT, person_id VARCHAR(40), document_path VARCHAR(200), new_filename VARCHAR(80), doc_desc VARCHAR(40));"
                 + "INSERT INTO ng_docs VALUES (21, 'P-1', '" + doc + "', '" + run + ".pdf', 'Lab');");
 

@@ -10,6 +10,15 @@ namespace Enterprise.Tests
         public static readonly string root = find_root();
         public static readonly string bin = Path.Combine(root, "bin");
 
+        /// <summary>The buckets that the agent's settings name, made in the S3 stand-in once.</summary>
+        static Env()
+        {
+            using (var client = s3())
+            {
+                foreach (string bucket in new[] { "agent-bucket", "agent-settings", "exports", "roi", "galnetix", "hjdwimport-failover" }) { client.PutBucket(bucket); }
+            }
+        }
+
         static string find_root()
         {
             string dir = AppDomain.CurrentDomain.BaseDirectory;
@@ -57,12 +66,11 @@ namespace Enterprise.Tests
             return new Amazon.S3.AmazonS3Client("testing", "testing", "testing", Amazon.RegionEndpoint.USEast1);
         }
 
-        /// <summary>Puts a text object into the S3 stand-in, making the bucket when it is new.</summary>
+        /// <summary>Puts a text object into the S3 stand-in.</summary>
         public static void s3_put(string bucket, string key, string text)
         {
             using (var client = s3())
             {
-                client.PutBucket(bucket);
                 client.PutObject(new Amazon.S3.Model.PutObjectRequest { BucketName = bucket, Key = key, ContentBody = text });
             }
         }
@@ -72,7 +80,6 @@ namespace Enterprise.Tests
         {
             using (var client = s3())
             {
-                client.PutBucket(bucket);
                 return client.ListObjects(new Amazon.S3.Model.ListObjectsRequest { BucketName = bucket, Prefix = prefix }).S3Objects.ConvertAll(o => o.Key);
             }
         }

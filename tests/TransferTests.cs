@@ -33,7 +33,6 @@ namespace Enterprise.Tests
         {
             var gv = Env.gv(db_type);
             string sub_bucket = Guid.NewGuid().ToString("N");
-            Env.s3_keys("exports", "");
 
             bool exported = new sqlFunctions().sqlExportTimeout(gv, "SELECT id FROM xfer_rows ORDER BY id", null, null, gv.processFolder + "rows.txt", false, limit(gv, sub_bucket));
 
@@ -67,7 +66,6 @@ namespace Enterprise.Tests
             var gv = Env.gv();
             var s3f = new s3Function();
             gv.AWS_SUB_BUCKET = Guid.NewGuid().ToString("N");
-            Env.s3_keys(gv.AWS_BUCKET, "");
             string path = file(gv, "report.txt", "line one\nline two\n");
 
             Assert.True(s3f.uploadS3(gv, path));
@@ -107,7 +105,6 @@ namespace Enterprise.Tests
             var s3f = new s3Function();
             string run = Guid.NewGuid().ToString("N");
             string path = file(gv, run + ".txt", "x");
-            Env.s3_keys(gv.FAILOVER_BUCKET, "");
 
             Assert.True(s3f.uploadS3(gv, path, "no-such-bucket", "keyed/" + run + ".txt"));
             Assert.True(s3f.uploadS3(gv, path, run + ".txt", "no-such-bucket", "endpoint", Amazon.RegionEndpoint.USEast1));

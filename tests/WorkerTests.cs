@@ -25,7 +25,6 @@ namespace Enterprise.Tests
         public void A_result_that_did_not_change_is_uploaded_once()
         {
             string sub_bucket = Guid.NewGuid().ToString("N");
-            Env.s3_keys("exports", "");
 
             string runs = "";
             using (worker w = start(Env.gv(), "q", "exports", sub_bucket))
@@ -43,7 +42,6 @@ namespace Enterprise.Tests
         {
             var gv = Env.gv();
             string sub_bucket = Guid.NewGuid().ToString("N");
-            Env.s3_keys(gv.FAILOVER_BUCKET, "");
 
             using (worker w = start(gv, "q", "no-such-bucket", sub_bucket))
             {
