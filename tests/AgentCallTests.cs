@@ -109,8 +109,9 @@ namespace Enterprise.Tests
             vpn.openTunnel(gv);
             vpn.closeTunnel(gv);
 
-            Assert.True(Env.wait_for(() => Env.read(netsh).Contains("delete"), 10));
-            Assert.Equal(new[] { "interface portproxy add v4tov4 listenport=14336 connectport=1433 connectaddress=10.1.2.3", "interface portproxy delete v4tov4 listenport=14336" }, File.ReadAllLines(netsh));
+            Assert.True(Env.wait_for(() => File.ReadAllLines(netsh).Length == 2, 10));
+            // netsh is started and not waited for, so the two calls may land in either order
+            Assert.Equal(new[] { "interface portproxy add v4tov4 listenport=14336 connectport=1433 connectaddress=10.1.2.3", "interface portproxy delete v4tov4 listenport=14336" }, File.ReadAllLines(netsh).OrderBy(l => l));
         }
 
         [Fact]

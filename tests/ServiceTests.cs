@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace Enterprise.Tests
@@ -54,7 +55,9 @@ namespace Enterprise.Tests
         {
             string dir = Path.Combine(Path.GetTempPath(), "monitor-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(dir, "JumpAgentMonitor"));
-            File.Copy(Path.Combine(Env.bin, "JumpAgentMonitor", "JumpAgent Monitor.exe"), Path.Combine(dir, "JumpAgentMonitor", "JumpAgent Monitor.exe"));
+            // As built, or moved by a JumpAgent that has started (perhaps while this copies).
+            string[] monitor = { Path.Combine(Env.bin, "JumpAgent Monitor.exe"), Path.Combine(Env.bin, "JumpAgentMonitor", "JumpAgent Monitor.exe") };
+            Env.wait_for(() => { File.Copy(monitor.First(File.Exists), Path.Combine(dir, "JumpAgentMonitor", "JumpAgent Monitor.exe"), true); return true; }, 10);
             File.Copy(Path.Combine(Env.bin, "JumpAgentRestart.bat"), Path.Combine(dir, "JumpAgentRestart.bat"));
             File.Copy(Path.Combine(Env.bin, "JumpAgentRestartRestart.bat"), Path.Combine(dir, "JumpAgentRestartRestart.bat"));
             File.WriteAllText(Path.Combine(dir, "jumpagent_timer.log"), agent_timestamp);
