@@ -91,9 +91,10 @@ namespace Advantage0710_dradevik
             }
             catch (Exception ex)
             {
-                // Any failure is only logged, so the caller gets an empty or partly filled
-                // DataSet, never an exception.
+                // Any failure is logged and passed on, so the caller can tell it from an empty
+                // result.
                 UpdateLogError("advantage - " + ex.ToString());
+                throw;
             }
             return returnDS;
         }
