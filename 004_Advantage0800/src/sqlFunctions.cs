@@ -6,8 +6,8 @@ namespace Advantage0800
         public System.Data.DataSet advantageCmd(QualeRo.GVariables gv,
             string sqlStatement, string[] input_variable, string[] input_value, bool timeout_restriction)
         {
-            // Any exception is swallowed and this DataSet is returned, either empty or partly
-            // filled. A failed query therefore looks the same as one that found nothing.
+            // Any exception is logged and null is returned, so a failed query can be told apart
+            // from one that found nothing.
             var return_dataset = new System.Data.DataSet();
             try
             {
@@ -18,65 +18,67 @@ namespace Advantage0800
                             ";password=" + gv.DBPassword + ";ServerType=REMOTE;TrimTrailingSpaces=true;TableType=ADT;Pooling=False;";
                 using (var dbConn = new Advantage.Data.Provider.AdsConnection(connStr))
                 {
-                    var dbCmd = new Advantage.Data.Provider.AdsCommand(sqlStatement, dbConn);
-
-
-
-                    //  assign query timeout
-                    if (!timeout_restriction || System.Convert.ToInt32(System.DateTime.Now.ToString("HH")) >= 19
-                                                || System.Convert.ToInt32(System.DateTime.Now.ToString("HH")) < 4)
+                    using (var dbCmd = new Advantage.Data.Provider.AdsCommand(sqlStatement, dbConn))
                     {
-                        dbCmd.CommandTimeout = 7200; //  extend for after hour executions
-                    }
-                    else
-                    {
-                        if (gv.blackout_block)
+                        //  assign query timeout
+                        if (!timeout_restriction || System.Convert.ToInt32(System.DateTime.Now.ToString("HH")) >= 19
+                                                    || System.Convert.ToInt32(System.DateTime.Now.ToString("HH")) < 4)
                         {
-                            // During a blackout inside business hours this returns null, not an
-                            // empty DataSet. Callers must tell null apart from a query that
-                            // returned no rows.
-                            return null;  //  if blackout, no DB access
+                            dbCmd.CommandTimeout = 7200; //  extend for after hour executions
                         }
                         else
                         {
-                            dbCmd.CommandTimeout = 60; //  normal business hour timeout
+                            if (gv.blackout_block)
+                            {
+                                // During a blackout inside business hours this returns null, not an
+                                // empty DataSet. Callers must tell null apart from a query that
+                                // returned no rows.
+                                return null;  //  if blackout, no DB access
+                            }
+                            else
+                            {
+                                dbCmd.CommandTimeout = 60; //  normal business hour timeout
+                            }
                         }
-                    }
 
 
-                    int _length_variable = 0;
-                    if (input_variable != null)
-                    {
-                        _length_variable = input_variable.Length;
-                    }
-                    for (int j = 0; j < _length_variable; j++)
-                    {
-                        // The literal text "DBNull.Value" is the sentinel for SQL NULL.
-                        // input_value must be at least as long as input_variable, or the indexer
-                        // throws and the whole call fails.
-                        if (input_value[j].Equals("DBNull.Value"))
+                        int _length_variable = 0;
+                        if (input_variable != null)
                         {
-                            dbCmd.Parameters.Add(input_variable[j], System.DBNull.Value);
+                            _length_variable = input_variable.Length;
                         }
-                        else
+                        for (int j = 0; j < _length_variable; j++)
                         {
-                            dbCmd.Parameters.Add(input_variable[j], input_value[j]);
+                            // The literal text "DBNull.Value" is the sentinel for SQL NULL.
+                            // input_value must be at least as long as input_variable, or the indexer
+                            // throws and the whole call fails.
+                            if (input_value[j].Equals("DBNull.Value"))
+                            {
+                                dbCmd.Parameters.Add(input_variable[j], System.DBNull.Value);
+                            }
+                            else
+                            {
+                                dbCmd.Parameters.Add(input_variable[j], input_value[j]);
+                            }
+                        }
+
+
+                        dbConn.Open();
+                        using (var dataAdapter = new Advantage.Data.Provider.AdsDataAdapter(dbCmd))
+                        {
+                            dataAdapter.Fill(return_dataset);
                         }
                     }
-
-
-                    dbConn.Open();
-                    var dataAdapter = new Advantage.Data.Provider.AdsDataAdapter(dbCmd);
-                    dataAdapter.Fill(return_dataset);
                     dbConn.Close();
                 }
                 // Pooling=False is set in the connection string, and flushing the pool afterwards
                 // makes sure no pooled handle outlives this call.
                 Advantage.Data.Provider.AdsConnection.FlushConnectionPool();
             }
-            catch (System.Exception)
+            catch (System.Exception e1)
             {
-
+                UpdateLogError("advantageCmd - " + e1.ToString());
+                return_dataset = null;
             }
             return return_dataset;
         }
@@ -284,35 +286,35 @@ namespace Advantage0800
                 try //  ensure file always closed
                 {
                     writeFileLocker.AcquireWriterLock(int.MaxValue);
-                    System.IO.StreamWriter file = new System.IO.StreamWriter(filePath, true);
-
-                    //  write data results for reporting
-                    foreach (System.Data.DataRow row in dataSet.Tables[dataSet.Tables.Count - 1].Rows)
+                    using (System.IO.StreamWriter file = new System.IO.StreamWriter(filePath, true))
                     {
-                        var fileString = "";
-                        //  build our output, individual elements separate by pipe
-                        for (int i = 0; i < row.Table.Columns.Count; i++)
+                        //  write data results for reporting
+                        foreach (System.Data.DataRow row in dataSet.Tables[dataSet.Tables.Count - 1].Rows)
                         {
-                            if (i == 0)
+                            var fileString = "";
+                            //  build our output, individual elements separate by pipe
+                            for (int i = 0; i < row.Table.Columns.Count; i++)
                             {
-                                fileString += row[i].ToString();
+                                if (i == 0)
+                                {
+                                    fileString += row[i].ToString();
+                                }
+                                else
+                                {
+                                    fileString += "|" + row[i].ToString();
+                                }
                             }
-                            else
+
+                            //  save our lines
+                            if (row[0].ToString() != "")
                             {
-                                fileString += "|" + row[i].ToString();
+                                file.WriteLine(fileString);
                             }
                         }
 
-                        //  save our lines
-                        if (row[0].ToString() != "")
-                        {
-                            file.WriteLine(fileString);
-                        }
+                        //  clean 
+                        file.Close();
                     }
-
-                    //  clean 
-                    file.Close();
-                    file.Dispose();
 
                     return_bool = true;
                 }
@@ -435,26 +437,28 @@ namespace Advantage0800
             }
             if (System.IO.File.Exists(filePath))
             {
-                var sftp = new Renci.SshNet.SftpClient(host, port, username, password);
-                try
+                using (var sftp = new Renci.SshNet.SftpClient(host, port, username, password))
                 {
-                    sftp.Connect();
-                    using (var source = System.IO.File.OpenRead(filePath))
+                    try
                     {
-                        System.IO.FileInfo localFileInfo = new System.IO.FileInfo(filePath);
-                        sftp.UploadFile(source, remoteFolder + localFileInfo.Name);
+                        sftp.Connect();
+                        using (var source = System.IO.File.OpenRead(filePath))
+                        {
+                            System.IO.FileInfo localFileInfo = new System.IO.FileInfo(filePath);
+                            sftp.UploadFile(source, remoteFolder + localFileInfo.Name);
+                        }
                     }
+                    catch (System.Exception e1)
+                    {
+                        UpdateLogError("Not Connected / Upload failed");
+                        UpdateLogError(e1.ToString());
+                        return false;
+                    }
+                    // Disconnect is reached only on success; the client is disposed on every
+                    // path, which closes a connection left open by a failure.
+                    sftp.Disconnect();
+                    return true;
                 }
-                catch (System.Exception e1)
-                {
-                    UpdateLogError("Not Connected / Upload failed");
-                    UpdateLogError(e1.ToString());
-                    return false;
-                }
-                // Disconnect is reached only on success. On failure the method returns without
-                // disconnecting.
-                sftp.Disconnect();
-                return true;
             }
             else
             {
@@ -480,22 +484,23 @@ namespace Advantage0800
                 {
                     reg = Amazon.RegionEndpoint.USWest2;
                 }
-                var client = new Amazon.S3.AmazonS3Client(
+                using (var client = new Amazon.S3.AmazonS3Client(
                     gv.AWS_ACCESS_KEY,
                     gv.AWS_SECRET_KEY,
                     gv.AWS_SESSION_TOKEN,
                     reg
-                    );
-                var fileTransferUtility = new Amazon.S3.Transfer.TransferUtility(client);
-                Amazon.S3.Transfer.TransferUtilityUploadRequest request = new Amazon.S3.Transfer.TransferUtilityUploadRequest()
+                    ))
+                using (var fileTransferUtility = new Amazon.S3.Transfer.TransferUtility(client))
                 {
-                    BucketName = bucket,
-                    Key = remotePath,
-                    FilePath = source_filepath,
-                    PartSize = 6291456 // 6MB
-                };
-                fileTransferUtility.Upload(request);
-                client.Dispose();
+                    Amazon.S3.Transfer.TransferUtilityUploadRequest request = new Amazon.S3.Transfer.TransferUtilityUploadRequest()
+                    {
+                        BucketName = bucket,
+                        Key = remotePath,
+                        FilePath = source_filepath,
+                        PartSize = 6291456 // 6MB
+                    };
+                    fileTransferUtility.Upload(request);
+                }
                 return_bool = true;
             }
             catch (System.Exception e1)
@@ -540,9 +545,12 @@ namespace Advantage0800
                 //  delete partial file
                 try
                 {
-                    // The local part is deleted whether or not the upload succeeded. A failed part
-                    // remains only as an entry in the error log.
-                    System.IO.File.Delete(current_filename);
+                    // The local part is deleted only once it is uploaded, so a failed part stays
+                    // on disk.
+                    if (is_uploaded)
+                    {
+                        System.IO.File.Delete(current_filename);
+                    }
                 }
                 catch (System.Exception e1)
                 {
@@ -555,11 +563,11 @@ namespace Advantage0800
         {
             System.IO.FileInfo fileInfo = new System.IO.FileInfo(input);
             var getExt = fileInfo.Extension;
-            // Builds a bare file name with the part number before the extension. For example,
-            // "C:\out\export.txt" with counter 2 gives "export_2.txt". A name without an extension
-            // just gets "_2" appended.
+            // Builds the part's name with the part number before the extension, in the same folder.
+            // For example, "C:\out\export.txt" with counter 2 gives "C:\out\export_2.txt". A name
+            // without an extension just gets "_2" appended.
             var newFileName = fileInfo.Name.Substring(0, fileInfo.Name.Length - fileInfo.Extension.Length) + "_" + counter.ToString() + getExt;
-            return newFileName;
+            return System.IO.Path.Combine(fileInfo.DirectoryName, newFileName);
         }
     }
 }
