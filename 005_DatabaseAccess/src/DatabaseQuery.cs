@@ -98,13 +98,22 @@ namespace DatabaseAccess
 					}
 					else
 					{
-						// This path never checks isTimeoutLifted or blackout_block: a restricted
-						// non-query always runs with 60 seconds, even inside the lifted window.
+						// The same window and blackout rules as the query branch apply.
 						SqlCommand comm = new SqlCommand(sql_statement, conn);
-						comm.CommandTimeout = 60;
-						if (timeout_restriction == false)
+						if (timeout_restriction == false || isTimeoutLifted(conn_info.timeout_lifted_start_h, conn_info.timeout_lifted_end_h) == true)
 						{
 							comm.CommandTimeout = 7200;
+						}
+						else
+						{
+							if (conn_info.blackout_block == true)
+							{
+								return null;
+							}
+							else
+							{
+								comm.CommandTimeout = 60;
+							}
 						}
 						try
 						{
@@ -134,6 +143,7 @@ namespace DatabaseAccess
 						catch (Exception e)
 						{
 							log.UpdateLogError("mssql - " + e.ToString());
+							throw e;
 						}
 					}
 					conn.Close();
@@ -389,6 +399,7 @@ namespace DatabaseAccess
 			catch (Exception e)
 			{
 				log.UpdateLogError("advantage - " + e.ToString());
+				throw e;
 			}
 			return ds;
 		}
@@ -477,16 +488,15 @@ namespace DatabaseAccess
 				{
 					if (conn_info.use_windows_auth.ToUpper().Equals("1"))
 					{
-						// In the windows-auth branch the port is joined with a comma as for SQL
-						// Server; in the password branch both arms build the same TCP descriptor
-						// using db_name as the service name.
+						// A plain host in the windows-auth branch, and both arms of the password
+						// branch, build the same TCP descriptor using db_name as the service name.
 						if (conn_info.data_source.IndexOf("\\") > 0)
 						{
 							conn.ConnectionString = "Data Source=" + conn_info.data_source + ";Integrated Security=SSPI;Pooling=False;";
 						}
 						else
 						{
-							conn.ConnectionString = "Data Source=" + conn_info.data_source + "," + conn_info.data_source_port + ";Integrated Security=SSPI;Pooling=False;";
+							conn.ConnectionString = "Data Source=(DESCRIPTION=(ADDRESS_LIST=(ADDRESS=(PROTOCOL=TCP)(HOST=" + conn_info.data_source + ")(PORT=" + conn_info.data_source_port + ")))(CONNECT_DATA=(SERVER=DEDICATED)(SERVICE_NAME=" + conn_info.db_name + ")));Integrated Security=SSPI;Pooling=False;";
 						}
 					}
 					else
@@ -614,9 +624,10 @@ namespace DatabaseAccess
 						}
 						catch (Exception e)
 						{
-							// Logged without the provider prefix used elsewhere, and swallowed, so
-							// a failed Oracle non-query returns an empty DataSet.
+							// Logged without the provider prefix used elsewhere, and passed on, so
+							// the caller gets the error rather than an empty DataSet.
 							log.UpdateLogError(e.ToString());
+							throw e;
 						}
 					}
 					conn.Close();
@@ -700,6 +711,7 @@ namespace DatabaseAccess
 			catch (Exception e)
 			{
 				log.UpdateLogError("odbc - " + e.ToString());
+				throw e;
 			}
 			return ds;
 		}
