@@ -15,8 +15,9 @@ namespace JumpAgent_Monitor {
             // Starts the service right after installation, so it runs without waiting for a
             // reboot.
             monitorInstaller.AfterInstall += new InstallEventHandler((sender, args) => {
-                ServiceController controller = new ServiceController(monitorInstaller.ServiceName);
-                controller.Start();
+                using (ServiceController controller = new ServiceController(monitorInstaller.ServiceName)) {
+                    controller.Start();
+                }
             });
         }
 

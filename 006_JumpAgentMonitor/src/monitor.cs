@@ -58,6 +58,7 @@ namespace JumpAgent_Monitor {
             try {
                 //stop: timer
                 timer.Enabled = false;
+                timer_r.Enabled = false;
             } catch (Exception ex) {
                 //update log
                 update_log(log, "OnStop: " + ex.ToString());
@@ -79,10 +80,10 @@ namespace JumpAgent_Monitor {
             if (jumpagent_try_count == 0) {
                 timer.Interval = default_interval;
             } else {
-                // Backoff adds milliseconds, not minutes. After 3 restarts the interval is 2^3 +
-                // 60000 = 60008 ms. It uses the count left by the previous tick and applies from
-                // the next one.
-                timer.Interval = (Math.Pow(exp_pow, jumpagent_try_count) + default_interval);
+                // Backoff adds minutes: after 3 restarts the interval is 2^3 minutes + 60000 ms,
+                // up to the largest interval a timer takes. It uses the count left by the previous
+                // tick and applies from the next one.
+                timer.Interval = Math.Min(TimeSpan.FromMinutes(Math.Pow(exp_pow, jumpagent_try_count)).TotalMilliseconds + default_interval, int.MaxValue);
             }
 
             try {
@@ -180,7 +181,7 @@ namespace JumpAgent_Monitor {
             if (jumpagentrestart_try_count == 0) {
                 timer_r.Interval = default_interval;
             } else {
-                timer_r.Interval = (Math.Pow(exp_pow, jumpagentrestart_try_count) + default_interval);
+                timer_r.Interval = Math.Min(TimeSpan.FromMinutes(Math.Pow(exp_pow, jumpagentrestart_try_count)).TotalMilliseconds + default_interval, int.MaxValue);
             }
 
             try {
