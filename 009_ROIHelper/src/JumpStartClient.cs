@@ -104,12 +104,11 @@ namespace ROI_Helper
                     stream.Write(data, 0, data.Length);
                 }
 
-                HttpWebResponse response;
-                response = (HttpWebResponse)request.GetResponse();
-                Stream dataStream = response.GetResponseStream();
-                StreamReader reader = new StreamReader(dataStream);
-                responseFromServer = reader.ReadToEnd();
-                response.Close();
+                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+                using (StreamReader reader = new StreamReader(response.GetResponseStream()))
+                {
+                    responseFromServer = reader.ReadToEnd();
+                }
             }
             catch (Exception err)
             {
@@ -173,15 +172,23 @@ namespace ROI_Helper
                             conn_info.blackout_block = Convert.ToBoolean(getJsonObjectValue(timer_setting, "blackout_block"));
                         }
                     }
-
-                    conn_info.s3_access_key = decodeString(jobj_temp_cred["AccessKeyId"].ToString());
-                    conn_info.s3_secret_key = decodeString(jobj_temp_cred["SecretAccessKey"].ToString());
-                    conn_info.s3_session_token = decodeString(jobj_temp_cred["SessionToken"].ToString());
-
                 }
                 catch (Exception err)
                 {
                     ErrorLog.UpdateLogError("Set timer setting - " + err.ToString());
+                }
+
+                // The credentials do not depend on the timer setting, so a malformed one does
+                // not leave them unset.
+                try
+                {
+                    conn_info.s3_access_key = decodeString(jobj_temp_cred["AccessKeyId"].ToString());
+                    conn_info.s3_secret_key = decodeString(jobj_temp_cred["SecretAccessKey"].ToString());
+                    conn_info.s3_session_token = decodeString(jobj_temp_cred["SessionToken"].ToString());
+                }
+                catch (Exception err)
+                {
+                    ErrorLog.UpdateLogError("Set temporary credentials - " + err.ToString());
                 }
             } // no error
 

@@ -50,58 +50,64 @@ namespace ROI_Helper
                     query_temp = query_temp.Replace("%%client_id%%", sql_safe_value(conn_info.client_id));
                     query_temp = query_temp.Replace("%%backload%%", sql_safe_value(backload));
 
-                    if (sql.sqlExport(conn_info, query_temp, null, null, csv_filename, false, null))
-                    {
-                        if (File.Exists(csv_filename))
-                        {
-                            using (StreamReader reader = new StreamReader(csv_filename))
-                            {
-                                using (StreamWriter writter = new StreamWriter(temp_local_filename))
-                                {
-                                    while (!reader.EndOfStream)
-                                    {
-                                        string row = reader.ReadLine();
-                                        if (row != null && !row.Equals(""))
-                                        {
-                                            string actual_padding = create_padding(type_of_data);
-                                            string actual_padding1 = create_padding(type_of_data);
-                                            string[] temp = row.Trim().Split('|');
-                                            temp[index_position] = actual_padding + temp[index_position] + actual_padding1;
-                                            foreach (string fields_to_sha_temp in fields_to_sha)
-                                            {
-                                                if (!fields_to_sha_temp.Trim().Equals(""))
-                                                {
-                                                    int index_position_temp = Convert.ToInt32(fields_to_sha_temp.Trim()) - 1;
-                                                    temp[index_position_temp] = get_sha1(salt + "-" + temp[index_position_temp]);
-                                                }
-                                            }
-                                            foreach (string fields_to_sha2_temp in fields_to_sha2)
-                                            {
-                                                if (!fields_to_sha2_temp.Trim().Equals(""))
-                                                {
-                                                    int index_position_temp = Convert.ToInt32(fields_to_sha2_temp.Trim()) - 1;
-                                                    temp[index_position_temp] = get_sha1(temp[index_position] + "-" + remove_special_char(temp[index_position_temp]));
-                                                }
-                                            }
-                                            writter.WriteLine(string.Join("|", temp));
-                                        }
-                                    } // while
-                                }
-                            }
-                        }
-                    } // query ran
-
-                    // Cleanup
+                    // The raw export is removed in the finally block, also when a row fails.
                     try
                     {
-                        if (File.Exists(csv_filename))
+                        if (sql.sqlExport(conn_info, query_temp, null, null, csv_filename, false, null))
                         {
-                            File.Delete(csv_filename);
-                        }
+                            if (File.Exists(csv_filename))
+                            {
+                                using (StreamReader reader = new StreamReader(csv_filename))
+                                {
+                                    using (StreamWriter writter = new StreamWriter(temp_local_filename))
+                                    {
+                                        while (!reader.EndOfStream)
+                                        {
+                                            string row = reader.ReadLine();
+                                            if (row != null && !row.Equals(""))
+                                            {
+                                                string actual_padding = create_padding(type_of_data);
+                                                string actual_padding1 = create_padding(type_of_data);
+                                                string[] temp = row.Trim().Split('|');
+                                                temp[index_position] = actual_padding + temp[index_position] + actual_padding1;
+                                                foreach (string fields_to_sha_temp in fields_to_sha)
+                                                {
+                                                    if (!fields_to_sha_temp.Trim().Equals(""))
+                                                    {
+                                                        int index_position_temp = Convert.ToInt32(fields_to_sha_temp.Trim()) - 1;
+                                                        temp[index_position_temp] = get_sha1(salt + "-" + temp[index_position_temp]);
+                                                    }
+                                                }
+                                                foreach (string fields_to_sha2_temp in fields_to_sha2)
+                                                {
+                                                    if (!fields_to_sha2_temp.Trim().Equals(""))
+                                                    {
+                                                        int index_position_temp = Convert.ToInt32(fields_to_sha2_temp.Trim()) - 1;
+                                                        temp[index_position_temp] = get_sha1(temp[index_position] + "-" + remove_special_char(temp[index_position_temp]));
+                                                    }
+                                                }
+                                                writter.WriteLine(string.Join("|", temp));
+                                            }
+                                        } // while
+                                    }
+                                }
+                            }
+                        } // query ran
                     }
-                    catch (Exception err)
+                    finally
                     {
-                        ErrorLog.UpdateLogError("ROI_Helper cleanup temp - " + err.ToString());
+                        // Cleanup
+                        try
+                        {
+                            if (File.Exists(csv_filename))
+                            {
+                                File.Delete(csv_filename);
+                            }
+                        }
+                        catch (Exception err)
+                        {
+                            ErrorLog.UpdateLogError("ROI_Helper cleanup temp - " + err.ToString());
+                        }
                     }
                 }
                 else
@@ -112,6 +118,9 @@ namespace ROI_Helper
             catch (Exception err)
             {
                 ErrorLog.UpdateLogError("ROI_Helper - " + err.ToString());
+                // A failed run ends with a non-zero exit code, so the caller does not take it
+                // for a finished output file.
+                Environment.ExitCode = 1;
             }
         }
 

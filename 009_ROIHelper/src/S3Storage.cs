@@ -27,7 +27,9 @@ namespace ROI_Helper
                     source_filepath = temp_filepath;
                 }
 
-                string full_key = sub_bucket + "/" + remote_filename;
+                // An empty sub bucket puts the file at the bucket's top, under the key that
+                // download reads for it.
+                string full_key = sub_bucket.Equals("") ? remote_filename : sub_bucket + "/" + remote_filename;
                 RegionEndpoint bucketRegion = RegionEndpoint.USEast1;
                 if (region.ToUpper().Equals("US-WEST-1"))
                 {
@@ -38,30 +40,36 @@ namespace ROI_Helper
                     bucketRegion = RegionEndpoint.USWest2;
                 }
 
-                using (AmazonS3Client s3_client = new AmazonS3Client(conn_info.s3_access_key, conn_info.s3_secret_key, conn_info.s3_session_token, bucketRegion))
+                try
                 {
-                    TransferUtility fileTransferUtility = new TransferUtility(s3_client);
-                    TransferUtilityUploadRequest request = new TransferUtilityUploadRequest
+                    using (AmazonS3Client s3_client = new AmazonS3Client(conn_info.s3_access_key, conn_info.s3_secret_key, conn_info.s3_session_token, bucketRegion))
                     {
-                        BucketName = bucket,
-                        Key = full_key,
-                        FilePath = source_filepath,
-                        PartSize = 6291456 // Part size to 6 MB.
-                    };
+                        TransferUtility fileTransferUtility = new TransferUtility(s3_client);
+                        TransferUtilityUploadRequest request = new TransferUtilityUploadRequest
+                        {
+                            BucketName = bucket,
+                            Key = full_key,
+                            FilePath = source_filepath,
+                            PartSize = 6291456 // Part size to 6 MB.
+                        };
 
-                    fileTransferUtility.Upload(request);
-                    s3_client.Dispose();
-                }
-
-                if (temp_made && File.Exists(source_filepath))
-                {
-                    try
-                    {
-                        File.Delete(source_filepath);
+                        fileTransferUtility.Upload(request);
+                        s3_client.Dispose();
                     }
-                    catch (Exception err)
+                }
+                finally
+                {
+                    // The temp file goes whether or not the transfer succeeded.
+                    if (temp_made && File.Exists(source_filepath))
                     {
-                        ErrorLog.UpdateLogError("Delete temp - " + err.ToString());
+                        try
+                        {
+                            File.Delete(source_filepath);
+                        }
+                        catch (Exception err)
+                        {
+                            ErrorLog.UpdateLogError("Delete temp - " + err.ToString());
+                        }
                     }
                 }
 
@@ -91,21 +99,23 @@ namespace ROI_Helper
                     bucketRegion = RegionEndpoint.USWest2;
                 }
 
-                AmazonS3Client s3_client = new AmazonS3Client(conn_info.s3_access_key, conn_info.s3_secret_key, conn_info.s3_session_token, bucketRegion);
-                GetObjectRequest request = new GetObjectRequest();
-                request.BucketName = bucket;
-                if (!sub_bucket.Equals(""))
+                using (AmazonS3Client s3_client = new AmazonS3Client(conn_info.s3_access_key, conn_info.s3_secret_key, conn_info.s3_session_token, bucketRegion))
                 {
-                    request.Key = sub_bucket + "/" + s3_filename;
+                    GetObjectRequest request = new GetObjectRequest();
+                    request.BucketName = bucket;
+                    if (!sub_bucket.Equals(""))
+                    {
+                        request.Key = sub_bucket + "/" + s3_filename;
+                    }
+                    else
+                    {
+                        request.Key = s3_filename;
+                    }
+                    using (GetObjectResponse response = s3_client.GetObject(request))
+                    {
+                        response.WriteResponseStreamToFile(local_filename);
+                    }
                 }
-                else
-                {
-                    request.Key = s3_filename;
-                }
-                GetObjectResponse response = s3_client.GetObject(request);
-                response.WriteResponseStreamToFile(local_filename);
-                response.Dispose();
-                s3_client.Dispose();
 
                 result = true;
             }
@@ -130,18 +140,19 @@ namespace ROI_Helper
                 {
                     bucketRegion = RegionEndpoint.USWest2;
                 }
-                AmazonS3Client s3_client = new AmazonS3Client(conn_info.s3_access_key, conn_info.s3_secret_key, conn_info.s3_session_token, bucketRegion);
-
-                GetObjectRequest request = new GetObjectRequest();
-                request.BucketName = bucket;
-                request.Key = s3_key;
-
-                using (GetObjectResponse response = s3_client.GetObject(request))
+                using (AmazonS3Client s3_client = new AmazonS3Client(conn_info.s3_access_key, conn_info.s3_secret_key, conn_info.s3_session_token, bucketRegion))
                 {
-                    using (StreamReader reader = new StreamReader(response.ResponseStream))
+                    GetObjectRequest request = new GetObjectRequest();
+                    request.BucketName = bucket;
+                    request.Key = s3_key;
+
+                    using (GetObjectResponse response = s3_client.GetObject(request))
                     {
-                        string contents = reader.ReadToEnd();
-                        return contents;
+                        using (StreamReader reader = new StreamReader(response.ResponseStream))
+                        {
+                            string contents = reader.ReadToEnd();
+                            return contents;
+                        }
                     }
                 }
             }

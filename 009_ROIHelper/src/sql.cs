@@ -154,11 +154,15 @@ namespace ROI_Helper
                         writer.Close();
                     }
                     // The last part is uploaded even when reading failed partway, so rows already
-                    // written are delivered and the local file is removed. Without a limit_parm,
-                    // the single output file stays on disk.
+                    // written are delivered and the local file is removed. A failed upload keeps
+                    // the file and fails the export. Without a limit_parm, the single output file
+                    // stays on disk.
                     if (limit_parm != null)
                     {
-                        partial_upload(conn_info, limit_parm, send_filename);
+                        if (!partial_upload(conn_info, limit_parm, send_filename))
+                        {
+                            _return = false;
+                        }
                     }
                 }
   
@@ -319,7 +323,10 @@ namespace ROI_Helper
                         }
                         if (limit_parm != null)
                         {
-                            partial_upload(conn_info, limit_parm, send_filename);
+                            if (!partial_upload(conn_info, limit_parm, send_filename))
+                            {
+                                _return = false;
+                            }
                         }
                     }
 
@@ -461,7 +468,10 @@ namespace ROI_Helper
                         }
                         if (limit_parm != null)
                         {
-                            partial_upload(conn_info,limit_parm,send_filename);
+                            if (!partial_upload(conn_info,limit_parm,send_filename))
+                            {
+                                _return = false;
+                            }
                         }
                     }
 
@@ -590,7 +600,10 @@ namespace ROI_Helper
                         }
                         if (limit_parm != null)
                         {
-                            partial_upload(conn_info, limit_parm, send_filename);
+                            if (!partial_upload(conn_info, limit_parm, send_filename))
+                            {
+                                _return = false;
+                            }
                         }
                     }
 
@@ -714,7 +727,10 @@ namespace ROI_Helper
                         }
                         if (limit_parm != null)
                         {
-                            partial_upload(conn_info, limit_parm, send_filename);
+                            if (!partial_upload(conn_info, limit_parm, send_filename))
+                            {
+                                _return = false;
+                            }
                         }
                     }
 
@@ -744,15 +760,16 @@ namespace ROI_Helper
                     if (conn_info.use_windows_auth.ToUpper().Equals("1"))
                     {
                         // A backslash after the first character of the data source selects the
-                        // branch without a port. Both credential branches below build the same
-                        // descriptor, with host, port and db_name used as the service name.
+                        // branch without a port. A plain host here, and both credential branches
+                        // below, build the same descriptor, with host, port and db_name used as
+                        // the service name.
                         if (conn_info.data_source.IndexOf("\\") > 0)//named instance server
                         {
                             con.ConnectionString = "Data Source=" + conn_info.data_source + ";Integrated Security=SSPI;Pooling=False;";
                         }
                         else
                         {
-                            con.ConnectionString = "Data Source=" + conn_info.data_source + "," + conn_info.data_source_port + ";Integrated Security=SSPI;Pooling=False;";
+                            con.ConnectionString = "Data Source=(DESCRIPTION=(ADDRESS_LIST=(ADDRESS=(PROTOCOL=TCP)(HOST=" + conn_info.data_source + ")(PORT=" + conn_info.data_source_port + ")))(CONNECT_DATA=(SERVER=DEDICATED)(SERVICE_NAME=" + conn_info.db_name + ")));Integrated Security=SSPI;Pooling=False;";
                         }
                     }
                     else
@@ -866,7 +883,10 @@ namespace ROI_Helper
                         }
                         if (limit_parm != null)
                         {
-                            partial_upload(conn_info, limit_parm, send_filename);
+                            if (!partial_upload(conn_info, limit_parm, send_filename))
+                            {
+                                _return = false;
+                            }
                         }
                     }
 
@@ -888,6 +908,7 @@ namespace ROI_Helper
         internal static bool advantageCmdExport(JumpStartClient.ConnInfo conn_info, string sqlStatement, string[] input_variable, string[] input_value, string filePath, bool timeout_restriction, JObject limit_parm=null)
         {
             bool _return = false;
+            bool last_part_uploaded = true;
 
             try
             {
@@ -985,7 +1006,7 @@ namespace ROI_Helper
                         }
                         if (limit_parm != null)
                         {
-                            partial_upload(conn_info, limit_parm, send_filename);
+                            last_part_uploaded = partial_upload(conn_info, limit_parm, send_filename);
                         }
                     }
                     con.Close();
@@ -998,8 +1019,9 @@ namespace ROI_Helper
                 AdsConnection.FlushConnectionPool();
 
                 // Success is set only after the reader, the file writes, the close and the pool
-                // flush all complete. Any exception before this point leaves the result false.
-                _return = true;
+                // flush all complete, and the last part, if any, is uploaded. Any exception before
+                // this point leaves the result false.
+                _return = last_part_uploaded;
             }
             catch (Exception e)
             {
@@ -1117,8 +1139,7 @@ namespace ROI_Helper
         /// <summary>
         /// This builds the name of a numbered part from the base file's name, for example
         /// "export.txt" with counter 2 giving "export_2.txt". The base file itself carries no
-        /// suffix, so the first split part is "_1". The value returned is FileInfo.Name, which has
-        /// no directory component.
+        /// suffix, so the first split part is "_1". The part lies in the base file's folder.
         /// </summary>
         internal static string inc_filename(string input, int counter)
         {
@@ -1128,13 +1149,13 @@ namespace ROI_Helper
             // without an extension gets the suffix at the end, for example "data" with counter 3
             // gives "data_3".
             string _return = file_info.Name.Substring(0, file_info.Name.Length - file_info.Extension.Length) + "_" + counter.ToString() + ext;
-            return _return;
+            return Path.Combine(file_info.DirectoryName, _return);
         }
 
         /// <summary>
-        /// This uploads one finished part and then deletes the local file whether or not the upload
-        /// succeeded. A failed upload therefore leaves no local copy behind. It returns false when
-        /// the file does not exist, which happens when nothing was written to that name.
+        /// This uploads one finished part and then deletes the local file once the upload
+        /// succeeded, so a failed upload keeps its local copy. It returns false when the file does
+        /// not exist, which happens when nothing was written to that name.
         /// </summary>
         internal static bool partial_upload(JumpStartClient.ConnInfo conn_info, JObject limit_parm, string current_filename)
         {
@@ -1163,7 +1184,10 @@ namespace ROI_Helper
                 // return value reflects only the upload.
                 try
                 {
-                System.IO.File.Delete(current_filename);
+                    if (upload_status)
+                    {
+                        System.IO.File.Delete(current_filename);
+                    }
                 }
                 catch (System.Exception ex) {
                     ErrorLog.UpdateLogError("partial_upload: "+ex.ToString());
