@@ -64,14 +64,13 @@ namespace CalreLio
 
                                 string uploadLocation = "https://" + gv.s3_doc_bucket + ".s3.amazonaws.com/" + gv.s3_doc_sub_bucket + "/" + dr["new_filename"].ToString();
 
-                                if (ds.Tables[ds.Tables.Count - 1].Rows.Count != upload_flow)
+                                // Each entry after the first is preceded by a comma, so a failed
+                                // upload leaves no trailing comma behind.
+                                if (upload_flow > 1)
                                 {
-                                    sbJson.Append("{\"client_id\":\"" + dr["client_id"].ToString() + "\", \"person_id\":\"" + dr["person_id"].ToString() + "\", \"s3_ngdocument_url\":\"" + uploadLocation + "\"},");
+                                    sbJson.Append(",");
                                 }
-                                else
-                                {
-                                    sbJson.Append("{\"client_id\":\"" + dr["client_id"].ToString() + "\", \"person_id\":\"" + dr["person_id"].ToString() + "\", \"s3_ngdocument_url\":\"" + uploadLocation + "\"}");
-                                }
+                                sbJson.Append("{\"client_id\":\"" + dr["client_id"].ToString() + "\", \"person_id\":\"" + dr["person_id"].ToString() + "\", \"s3_ngdocument_url\":\"" + uploadLocation + "\"}");
                             }
                         }
 
@@ -209,14 +208,13 @@ namespace CalreLio
 
                                 string uploadLocation = "https://" + gv.s3_doc_bucket + ".s3.amazonaws.com/" + gv.s3_doc_sub_bucket + "/" + html_name;
 
-                                if (ds.Tables[ds.Tables.Count - 1].Rows.Count != upload_flow)
+                                // Each entry after the first is preceded by a comma, so a failed
+                                // upload leaves no trailing comma behind.
+                                if (upload_flow > 1)
                                 {
-                                    sbJson.Append("{\"client_id\":\"" + dr["client_id"].ToString() + "\", \"person_id\":\"" + dr["person_id"].ToString() + "\", \"s3_ngdocument_url\":\"" + uploadLocation + "\"},");
+                                    sbJson.Append(",");
                                 }
-                                else
-                                {
-                                    sbJson.Append("{\"client_id\":\"" + dr["client_id"].ToString() + "\", \"person_id\":\"" + dr["person_id"].ToString() + "\", \"s3_ngdocument_url\":\"" + uploadLocation + "\"}");
-                                }
+                                sbJson.Append("{\"client_id\":\"" + dr["client_id"].ToString() + "\", \"person_id\":\"" + dr["person_id"].ToString() + "\", \"s3_ngdocument_url\":\"" + uploadLocation + "\"}");
 
                                 if (File.Exists(file_name))
                                 {

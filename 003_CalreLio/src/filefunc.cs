@@ -610,8 +610,8 @@ namespace CalreLio
 			// ]+,[0-9]+.".
 			string pattern = text14 + text20 + text15 + text21 + text16 + text22 + text17 + text23 + text18 + text24 + text19 + text25;
 			// Only SS6 decides the tail. If it is "Period", the extension follows straight after
-			// the pattern. Any other value gets a free-text block and one wildcard character
-			// before the extension. SS1 through SS5 never affect this choice.
+			// the pattern. Any other value gets a free-text block and a dot before the
+			// extension. SS1 through SS5 never affect this choice.
 			bool flag55 = text25.Equals(".");
 			if (flag55)
 			{
@@ -619,10 +619,9 @@ namespace CalreLio
 			}
 			else
 			{
-				// Inside the class, ",-_" is a range from comma to underscore, so it also admits
-				// digits, uppercase letters and several punctuation marks. The unescaped "."
-				// matches any single character.
-				pattern = pattern + "[A-Za-z0-9,-_ ]+." + text;
+				// The class admits letters, digits, comma, hyphen, underscore and space, and the
+				// escaped "." matches the dot before the extension.
+				pattern = pattern + "[A-Za-z0-9,\\-_ ]+\\." + text;
 			}
 			// The pattern is not anchored, so it matches anywhere in a name. fileExt is joined in
 			// raw, so any regex metacharacters in it keep their special meaning.
@@ -640,7 +639,7 @@ namespace CalreLio
 			bool result = false;
 			try
 			{
-				iTextSharp.text.pdf.PdfReader pdfReader = new iTextSharp.text.pdf.PdfReader(filepath);
+				using (iTextSharp.text.pdf.PdfReader pdfReader = new iTextSharp.text.pdf.PdfReader(filepath))
 				using (FileStream fileStream = new FileStream(output, FileMode.Create, FileAccess.Write))
 				{
 					// Every page uses the size and rotation of page 1, so pages with a different
@@ -666,7 +665,6 @@ namespace CalreLio
 					document.Close();
 					instance.Close();
 				}
-				pdfReader.Close();
 				result = true;
 			}
 			catch (Exception ex)
@@ -744,9 +742,8 @@ namespace CalreLio
 
 		/// <summary>
 		/// Returns true only when the tokenizer ran and produced the output file. Both the input
-		/// and the output are uploaded before the local copies are deleted. The upload results are
-		/// not checked, so a failed upload still deletes the local file. The queue step uses the
-		/// output file before it is deleted.
+		/// and the output are uploaded before the local copies are deleted, and a file whose upload
+		/// failed is kept. The queue step uses the output file before it is deleted.
 		/// </summary>
 		public static bool datavant_tokenization_v4(GVariables gv, webFunctions web, s3Function s3f, string redshift_query, string s3_bucket, string s3_sub_bucket, string s3_region, string password, string datavant_deid_exe, string auth_file, string datavant_org, string config_name, string send_to, string input_file, string deid_output_file, string deid_log_path, string deid_token_log_path)
 		{
@@ -761,8 +758,8 @@ namespace CalreLio
 					{
 						FileInfo fileInfo = new FileInfo(input_file);
 						FileInfo fileInfo2 = new FileInfo(deid_output_file);
-						s3f.uploadS3(gv, input_file, fileInfo.Name, s3_bucket, s3_sub_bucket + "/demographic", s3_region, false);
-						s3f.uploadS3(gv, deid_output_file, fileInfo2.Name, s3_bucket, s3_sub_bucket + "/deid", s3_region, false);
+						bool input_uploaded = s3f.uploadS3(gv, input_file, fileInfo.Name, s3_bucket, s3_sub_bucket + "/demographic", s3_region, false);
+						bool output_uploaded = s3f.uploadS3(gv, deid_output_file, fileInfo2.Name, s3_bucket, s3_sub_bucket + "/deid", s3_region, false);
 						// An empty redshift_query skips queueing. A null query throws and is
 						// logged as a failure.
 						bool flag3 = redshift_query.Equals("");
@@ -770,21 +767,31 @@ namespace CalreLio
 						{
 							filefunc.add_to_queue(gv, web, s3f, deid_output_file, redshift_query);
 						}
-						filefunc.delete_file(input_file);
-						filefunc.delete_file(deid_output_file);
+						if (input_uploaded)
+						{
+							filefunc.delete_file(input_file);
+						}
+						if (output_uploaded)
+						{
+							filefunc.delete_file(deid_output_file);
+						}
 						bool flag4 = File.Exists(deid_log_path);
 						if (flag4)
 						{
 							FileInfo fileInfo3 = new FileInfo(deid_log_path);
-							s3f.uploadS3(gv, deid_log_path, fileInfo3.Name, s3_bucket, s3_sub_bucket + "/log", s3_region, false);
-							filefunc.delete_file(deid_log_path);
+							if (s3f.uploadS3(gv, deid_log_path, fileInfo3.Name, s3_bucket, s3_sub_bucket + "/log", s3_region, false))
+							{
+								filefunc.delete_file(deid_log_path);
+							}
 						}
 						bool flag5 = File.Exists(deid_token_log_path);
 						if (flag5)
 						{
 							FileInfo fileInfo4 = new FileInfo(deid_token_log_path);
-							s3f.uploadS3(gv, deid_token_log_path, fileInfo4.Name, s3_bucket, s3_sub_bucket + "/log", s3_region, false);
-							filefunc.delete_file(deid_token_log_path);
+							if (s3f.uploadS3(gv, deid_token_log_path, fileInfo4.Name, s3_bucket, s3_sub_bucket + "/log", s3_region, false))
+							{
+								filefunc.delete_file(deid_token_log_path);
+							}
 						}
 						result = true;
 					}
@@ -815,25 +822,28 @@ namespace CalreLio
 			});
 			try
 			{
-				Process process = new Process();
-				process.StartInfo.FileName = datavant_exe;
-				process.StartInfo.Arguments = arguments;
-				process.StartInfo.RedirectStandardInput = true;
-				// Standard output is redirected but never read. If the tool writes more than the
-				// pipe buffer holds, it blocks and WaitForExit never returns.
-				process.StartInfo.RedirectStandardOutput = true;
-				process.StartInfo.CreateNoWindow = true;
-				process.StartInfo.UseShellExecute = false;
-				process.Start();
-				if (File.Exists(auth_file))
+				using (Process process = new Process())
 				{
-					process.StandardInput.Write(File.ReadAllText(auth_file));
+					process.StartInfo.FileName = datavant_exe;
+					process.StartInfo.Arguments = arguments;
+					process.StartInfo.RedirectStandardInput = true;
+					// Standard output is redirected and read to its end before the wait, so a tool that
+					// writes more than the pipe buffer holds does not block.
+					process.StartInfo.RedirectStandardOutput = true;
+					process.StartInfo.CreateNoWindow = true;
+					process.StartInfo.UseShellExecute = false;
+					process.Start();
+					if (File.Exists(auth_file))
+					{
+						process.StandardInput.Write(File.ReadAllText(auth_file));
+					}
+					// Closing standard input ends the stream the tool is reading from, so it stops
+					// waiting for input.
+					process.StandardInput.Flush();
+					process.StandardInput.Close();
+					process.StandardOutput.ReadToEnd();
+					process.WaitForExit();
 				}
-				// Closing standard input ends the stream the tool is reading from, so it stops
-				// waiting for input.
-				process.StandardInput.Flush();
-				process.StandardInput.Close();
-				process.WaitForExit();
 				result = true;
 			}
 			catch (Exception ex)
@@ -862,18 +872,21 @@ namespace CalreLio
 			});
 			try
 			{
-				Process process = new Process();
-				process.StartInfo.FileName = datavant_exe;
-				process.StartInfo.Arguments = arguments;
-				process.StartInfo.RedirectStandardInput = true;
-				process.StartInfo.RedirectStandardOutput = true;
-				process.StartInfo.CreateNoWindow = true;
-				process.StartInfo.UseShellExecute = false;
-				process.Start();
-				process.StandardInput.WriteLine(password);
-				process.StandardInput.Flush();
-				process.StandardInput.Close();
-				process.WaitForExit();
+				using (Process process = new Process())
+				{
+					process.StartInfo.FileName = datavant_exe;
+					process.StartInfo.Arguments = arguments;
+					process.StartInfo.RedirectStandardInput = true;
+					process.StartInfo.RedirectStandardOutput = true;
+					process.StartInfo.CreateNoWindow = true;
+					process.StartInfo.UseShellExecute = false;
+					process.Start();
+					process.StandardInput.WriteLine(password);
+					process.StandardInput.Flush();
+					process.StandardInput.Close();
+					process.StandardOutput.ReadToEnd();
+					process.WaitForExit();
+				}
 				result = true;
 			}
 			catch (Exception ex)
@@ -900,18 +913,21 @@ namespace CalreLio
 			});
 			try
 			{
-				Process process = new Process();
-				process.StartInfo.FileName = datavant_exe;
-				process.StartInfo.Arguments = arguments;
-				process.StartInfo.RedirectStandardInput = true;
-				process.StartInfo.RedirectStandardOutput = true;
-				process.StartInfo.CreateNoWindow = true;
-				process.StartInfo.UseShellExecute = false;
-				process.Start();
-				process.StandardInput.WriteLine(password);
-				process.StandardInput.Flush();
-				process.StandardInput.Close();
-				process.WaitForExit();
+				using (Process process = new Process())
+				{
+					process.StartInfo.FileName = datavant_exe;
+					process.StartInfo.Arguments = arguments;
+					process.StartInfo.RedirectStandardInput = true;
+					process.StartInfo.RedirectStandardOutput = true;
+					process.StartInfo.CreateNoWindow = true;
+					process.StartInfo.UseShellExecute = false;
+					process.Start();
+					process.StandardInput.WriteLine(password);
+					process.StandardInput.Flush();
+					process.StandardInput.Close();
+					process.StandardOutput.ReadToEnd();
+					process.WaitForExit();
+				}
 				result = true;
 			}
 			catch (Exception ex)

@@ -102,7 +102,7 @@ namespace CalreLio
 
                 en = primaryKey.IndexOf("_", st);
                 // The date segment must be at least 8 characters, or Substring throws. Only the
-                // first 8 are split into year, month and day, and those parts are only logged.
+                // first 8 are split into year, month and day, which give the date of service.
                 patDOSdate = primaryKey.Substring(st, en - st);
                 patDOSyear = patDOSdate.Substring(0, 4);
                 patDOSmon = patDOSdate.Substring(4, 2);
@@ -693,7 +693,7 @@ namespace CalreLio
                                             "    @unique2\r\n" +
                                             "    , NEWID()\r\n" +
                                             "    , @docID_DOS\r\n" +
-                                            "    , CONVERT(VARCHAR(8), GETDATE(), 112)\r\n" +
+                                            "    , @dos\r\n" +
                                             "    , @personID\r\n" +
                                             "    , GETDATE()\r\n" +
                                             "    , @userID\r\n" +
@@ -701,7 +701,7 @@ namespace CalreLio
                                             "    , @userID\r\n" +
                                             ")";
 
-                        int numdbParms = 4;
+                        int numdbParms = 5;
                         string[] inputIndexDOSNames = new string[numdbParms];
                         string[] inputIndexDOSParms = new string[numdbParms];
 
@@ -709,11 +709,13 @@ namespace CalreLio
                         inputIndexDOSNames[1] = "@docID_DOS";
                         inputIndexDOSNames[2] = "@personID";
                         inputIndexDOSNames[3] = "@userID";
+                        inputIndexDOSNames[4] = "@dos";
 
                         inputIndexDOSParms[0] = documentID;
                         inputIndexDOSParms[1] = docFieldIdDOS;
                         inputIndexDOSParms[2] = personID;
                         inputIndexDOSParms[3] = userID;
+                        inputIndexDOSParms[4] = patDOSyear + patDOSmon + patDOSday;
 
                         sql.ConnectToSqlTimeout(gv, "1", sqlIndexDOS, inputIndexDOSNames, inputIndexDOSParms, false);
                     }

@@ -41,34 +41,35 @@ namespace CalreLio
             try
             {
                 // Each call appends to the file. Only the last table in the data set is written,
-                // one pipe-joined line per row.
-                StreamWriter logFile = new StreamWriter(filePath, true);
-
-                foreach (DataRow dtr in dataSet.Tables[dataSet.Tables.Count - 1].Rows)
+                // one pipe-joined line per row. The writer is closed on every path, so the delete
+                // below can remove the file after a failure.
+                using (StreamWriter logFile = new StreamWriter(filePath, true))
                 {
-                    string strMessage = "";
-
-                    for (int x = 0; x < dtr.Table.Columns.Count; x++)
+                    foreach (DataRow dtr in dataSet.Tables[dataSet.Tables.Count - 1].Rows)
                     {
-                        if (x == 0)
+                        string strMessage = "";
+
+                        for (int x = 0; x < dtr.Table.Columns.Count; x++)
                         {
-                            strMessage = strMessage + dtr[x].ToString();
+                            if (x == 0)
+                            {
+                                strMessage = strMessage + dtr[x].ToString();
+                            }
+                            else
+                            {
+                                strMessage = strMessage + "|" + dtr[x].ToString();
+                            }
                         }
-                        else
+
+                        // Rows whose first column is empty are skipped, but they are still joined
+                        // before the check.
+                        if (dtr[0].ToString() != "")
                         {
-                            strMessage = strMessage + "|" + dtr[x].ToString();
+                            logFile.WriteLine(strMessage);
                         }
                     }
-
-                    // Rows whose first column is empty are skipped, but they are still joined
-                    // before the check.
-                    if (dtr[0].ToString() != "")
-                    {
-                        logFile.WriteLine(strMessage);
-                    }
+                    logFile.Close();
                 }
-                logFile.Close();
-                logFile.Dispose();
                 retVal = true;
             }
 

@@ -81,19 +81,18 @@ namespace CalreLio
 
             try
             {
-                AmazonS3Client client = new AmazonS3Client(gv.AWS_ACCESS_KEY, gv.AWS_SECRET_KEY, gv.AWS_SESSION_TOKEN, gv.AWS_REGION);
-                TransferUtility fileTransferUtility = new TransferUtility(client);
-                TransferUtilityUploadRequest fileTransferUtilityRequest = new TransferUtilityUploadRequest
+                using (AmazonS3Client client = new AmazonS3Client(gv.AWS_ACCESS_KEY, gv.AWS_SECRET_KEY, gv.AWS_SESSION_TOKEN, gv.AWS_REGION))
+                using (TransferUtility fileTransferUtility = new TransferUtility(client))
                 {
-                    BucketName = bucket,
-                    Key = key,
-                    FilePath = source_filepath,
-                    PartSize = 6291456 // 6 MB
-                };
-                fileTransferUtility.Upload(fileTransferUtilityRequest);
-                // The client is disposed only on success. When Upload throws, this line is
-                // skipped.
-                client.Dispose();
+                    TransferUtilityUploadRequest fileTransferUtilityRequest = new TransferUtilityUploadRequest
+                    {
+                        BucketName = bucket,
+                        Key = key,
+                        FilePath = source_filepath,
+                        PartSize = 6291456 // 6 MB
+                    };
+                    fileTransferUtility.Upload(fileTransferUtilityRequest);
+                }
 
                 b = true;
             }
@@ -165,17 +164,18 @@ namespace CalreLio
                     regionEndpoint = Amazon.RegionEndpoint.USWest2;
                 }
 
-                AmazonS3Client client = new AmazonS3Client(gv.AWS_ACCESS_KEY, gv.AWS_SECRET_KEY, gv.AWS_SESSION_TOKEN, regionEndpoint);
-                TransferUtility fileTransferUtility = new TransferUtility(client);
-                TransferUtilityUploadRequest fileTransferUtilityRequest = new TransferUtilityUploadRequest
+                using (AmazonS3Client client = new AmazonS3Client(gv.AWS_ACCESS_KEY, gv.AWS_SECRET_KEY, gv.AWS_SESSION_TOKEN, regionEndpoint))
+                using (TransferUtility fileTransferUtility = new TransferUtility(client))
                 {
-                    BucketName = bucket,
-                    Key = S3_filename,
-                    FilePath = source_filepath, 
-                    PartSize = 6291456 // 6 MB
-                };
-                fileTransferUtility.Upload(fileTransferUtilityRequest);
-                client.Dispose();
+                    TransferUtilityUploadRequest fileTransferUtilityRequest = new TransferUtilityUploadRequest
+                    {
+                        BucketName = bucket,
+                        Key = S3_filename,
+                        FilePath = source_filepath, 
+                        PartSize = 6291456 // 6 MB
+                    };
+                    fileTransferUtility.Upload(fileTransferUtilityRequest);
+                }
 
                 b = true;
             }
@@ -235,17 +235,18 @@ namespace CalreLio
             {
                 string S3_filename = sub_bucket + "/" + remote_filename;
 
-                AmazonS3Client client = new AmazonS3Client(gv.AWS_ACCESS_KEY, gv.AWS_SECRET_KEY, gv.AWS_SESSION_TOKEN, region_endpoint);
-                TransferUtility fileTransferUtility = new TransferUtility(client);
-                TransferUtilityUploadRequest fileTransferUtilityRequest = new TransferUtilityUploadRequest
+                using (AmazonS3Client client = new AmazonS3Client(gv.AWS_ACCESS_KEY, gv.AWS_SECRET_KEY, gv.AWS_SESSION_TOKEN, region_endpoint))
+                using (TransferUtility fileTransferUtility = new TransferUtility(client))
                 {
-                    BucketName = bucket,
-                    Key = S3_filename,
-                    FilePath = source_filepath,
-                    PartSize = 6291456 // 6 MB
-                };
-                fileTransferUtility.Upload(fileTransferUtilityRequest);
-                client.Dispose();
+                    TransferUtilityUploadRequest fileTransferUtilityRequest = new TransferUtilityUploadRequest
+                    {
+                        BucketName = bucket,
+                        Key = S3_filename,
+                        FilePath = source_filepath,
+                        PartSize = 6291456 // 6 MB
+                    };
+                    fileTransferUtility.Upload(fileTransferUtilityRequest);
+                }
 
                 b = true;
             }
@@ -283,14 +284,15 @@ namespace CalreLio
 
             try
             {
-                AmazonS3Client client = new AmazonS3Client(gv.AWS_ACCESS_KEY, gv.AWS_SECRET_KEY, gv.AWS_SESSION_TOKEN, gv.AWS_REGION);
-                DeleteObjectRequest request = new DeleteObjectRequest();
-                request.BucketName = gv.AWS_BUCKET;
-                // Keys are always "sub_bucket/filename". An empty AWS_SUB_BUCKET produces a key
-                // with a leading "/".
-                request.Key = gv.AWS_SUB_BUCKET + "/" + S3_filename;
-                client.DeleteObject(request);
-                client.Dispose();
+                using (AmazonS3Client client = new AmazonS3Client(gv.AWS_ACCESS_KEY, gv.AWS_SECRET_KEY, gv.AWS_SESSION_TOKEN, gv.AWS_REGION))
+                {
+                    DeleteObjectRequest request = new DeleteObjectRequest();
+                    request.BucketName = gv.AWS_BUCKET;
+                    // Keys are always "sub_bucket/filename". An empty AWS_SUB_BUCKET produces a key
+                    // with a leading "/".
+                    request.Key = gv.AWS_SUB_BUCKET + "/" + S3_filename;
+                    client.DeleteObject(request);
+                }
                 b = true;
             }
             catch (Exception e)
@@ -324,12 +326,13 @@ namespace CalreLio
 
             try
             {
-                AmazonS3Client client = new AmazonS3Client(gv.AWS_ACCESS_KEY, gv.AWS_SECRET_KEY, gv.AWS_SESSION_TOKEN, region_endpoint);
-                DeleteObjectRequest request = new DeleteObjectRequest();
-                request.BucketName = bucket;
-                request.Key = sub_bucket + "/" + S3_filename;
-                client.DeleteObject(request);
-                client.Dispose();
+                using (AmazonS3Client client = new AmazonS3Client(gv.AWS_ACCESS_KEY, gv.AWS_SECRET_KEY, gv.AWS_SESSION_TOKEN, region_endpoint))
+                {
+                    DeleteObjectRequest request = new DeleteObjectRequest();
+                    request.BucketName = bucket;
+                    request.Key = sub_bucket + "/" + S3_filename;
+                    client.DeleteObject(request);
+                }
                 b = true;
             }
             catch (Exception e)
@@ -374,12 +377,13 @@ namespace CalreLio
                     regionEndpoint = Amazon.RegionEndpoint.USWest2;
                 }
 
-                AmazonS3Client client = new AmazonS3Client(gv.AWS_ACCESS_KEY, gv.AWS_SECRET_KEY, gv.AWS_SESSION_TOKEN, regionEndpoint);
-                DeleteObjectRequest request = new DeleteObjectRequest();
-                request.BucketName = bucket;
-                request.Key = sub_bucket + "/" + S3_filename;
-                client.DeleteObject(request);
-                client.Dispose();
+                using (AmazonS3Client client = new AmazonS3Client(gv.AWS_ACCESS_KEY, gv.AWS_SECRET_KEY, gv.AWS_SESSION_TOKEN, regionEndpoint))
+                {
+                    DeleteObjectRequest request = new DeleteObjectRequest();
+                    request.BucketName = bucket;
+                    request.Key = sub_bucket + "/" + S3_filename;
+                    client.DeleteObject(request);
+                }
                 b = true;
             }
             catch (Exception e)
@@ -408,31 +412,33 @@ namespace CalreLio
 
             if (File.Exists(filePath))
             {
-                SftpClient client = new SftpClient(host, port, username, password);
-                try
+                using (SftpClient client = new SftpClient(host, port, username, password))
                 {
-                    client.Connect();
-
-                    using (var fileStream = File.OpenRead(filePath))
+                    try
                     {
-                        FileInfo fi = new FileInfo(filePath);
-                        // remoteFolder is concatenated as given, so it must already end with "/"
-                        // for the file to land inside the folder. The host/port overload adds the
-                        // slash itself.
-                        client.UploadFile(fileStream, remoteFolder + fi.Name);
-                    }
-                }
-                catch (Exception e)
-                {
-                    logging.UpdateLogError("Not Connected / Upload failed");
-                    logging.UpdateLogError(e.ToString());
-                    return false;
-                }
-                // Disconnect runs only after a successful upload. On failure the method returns
-                // from the catch block while the client is still connected.
-                client.Disconnect();
+                        client.Connect();
 
-                return true;
+                        using (var fileStream = File.OpenRead(filePath))
+                        {
+                            FileInfo fi = new FileInfo(filePath);
+                            // remoteFolder is concatenated as given, so it must already end with "/"
+                            // for the file to land inside the folder. The host/port overload adds the
+                            // slash itself.
+                            client.UploadFile(fileStream, remoteFolder + fi.Name);
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        logging.UpdateLogError("Not Connected / Upload failed");
+                        logging.UpdateLogError(e.ToString());
+                        return false;
+                    }
+                    // Disconnect runs after a successful upload; on every path the client is
+                    // disposed, which also closes a connection left open by a failure.
+                    client.Disconnect();
+
+                    return true;
+                }
             }
             else
             {
@@ -451,26 +457,28 @@ namespace CalreLio
 
             if (File.Exists(filePath))
             {
-                SftpClient client = new SftpClient(host, port, username, password);
-                try
+                using (SftpClient client = new SftpClient(host, port, username, password))
                 {
-                    client.Connect();
-
-                    using (var fileStream = File.OpenRead(filePath))
+                    try
                     {
-                        FileInfo fi = new FileInfo(filePath);
-                        client.UploadFile(fileStream, remoteFolder + fi.Name);
-                    }
-                }
-                catch (Exception e)
-                {
-                    logging.UpdateLogError("Not Connected / Upload failed");
-                    logging.UpdateLogError(e.ToString());
-                    return false;
-                }
-                client.Disconnect();
+                        client.Connect();
 
-                return true;
+                        using (var fileStream = File.OpenRead(filePath))
+                        {
+                            FileInfo fi = new FileInfo(filePath);
+                            client.UploadFile(fileStream, remoteFolder + fi.Name);
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        logging.UpdateLogError("Not Connected / Upload failed");
+                        logging.UpdateLogError(e.ToString());
+                        return false;
+                    }
+                    client.Disconnect();
+
+                    return true;
+                }
             }
             else
             {
@@ -513,25 +521,25 @@ namespace CalreLio
                     regionEndpoint = gv.AWS_REGION;
                 }
 
-                AmazonS3Client client = new AmazonS3Client(gv.AWS_ACCESS_KEY, gv.AWS_SECRET_KEY, gv.AWS_SESSION_TOKEN, regionEndpoint);
-                GetObjectRequest getObjectRequest = new GetObjectRequest();
-                getObjectRequest.BucketName = bucket;
-                // An empty sub bucket means S3_filename is used as the full key, with no leading
-                // "/".
-                if (!sub_bucket.Equals(""))
+                using (AmazonS3Client client = new AmazonS3Client(gv.AWS_ACCESS_KEY, gv.AWS_SECRET_KEY, gv.AWS_SESSION_TOKEN, regionEndpoint))
                 {
-                    getObjectRequest.Key = sub_bucket + "/" + S3_filename;
+                    GetObjectRequest getObjectRequest = new GetObjectRequest();
+                    getObjectRequest.BucketName = bucket;
+                    // An empty sub bucket means S3_filename is used as the full key, with no leading
+                    // "/".
+                    if (!sub_bucket.Equals(""))
+                    {
+                        getObjectRequest.Key = sub_bucket + "/" + S3_filename;
+                    }
+                    else
+                    {
+                        getObjectRequest.Key = S3_filename;
+                    }
+                    using (GetObjectResponse response = client.GetObject(getObjectRequest))
+                    {
+                        response.WriteResponseStreamToFile(local_filename);
+                    }
                 }
-                else
-                {
-                    getObjectRequest.Key = S3_filename;
-                }
-                GetObjectResponse response = client.GetObject(getObjectRequest);
-                // A failed write after GetObject skips both Dispose calls, and the exception is
-                // logged below.
-                response.WriteResponseStreamToFile(local_filename);
-                response.Dispose();
-                client.Dispose();
                 b = true;
             }
             catch (Exception e)
@@ -554,21 +562,23 @@ namespace CalreLio
 
             try
             {
-                AmazonS3Client client = new AmazonS3Client(gv.AWS_ACCESS_KEY, gv.AWS_SECRET_KEY, gv.AWS_SESSION_TOKEN, region_endpoint);
-                GetObjectRequest getObjectRequest = new GetObjectRequest();
-                getObjectRequest.BucketName = bucket;
-                if (!sub_bucket.Equals(""))
+                using (AmazonS3Client client = new AmazonS3Client(gv.AWS_ACCESS_KEY, gv.AWS_SECRET_KEY, gv.AWS_SESSION_TOKEN, region_endpoint))
                 {
-                    getObjectRequest.Key = sub_bucket + "/" + S3_filename;
+                    GetObjectRequest getObjectRequest = new GetObjectRequest();
+                    getObjectRequest.BucketName = bucket;
+                    if (!sub_bucket.Equals(""))
+                    {
+                        getObjectRequest.Key = sub_bucket + "/" + S3_filename;
+                    }
+                    else
+                    {
+                        getObjectRequest.Key = S3_filename;
+                    }
+                    using (GetObjectResponse response = client.GetObject(getObjectRequest))
+                    {
+                        response.WriteResponseStreamToFile(local_filename);
+                    }
                 }
-                else
-                {
-                    getObjectRequest.Key = S3_filename;
-                }
-                GetObjectResponse response = client.GetObject(getObjectRequest);
-                response.WriteResponseStreamToFile(local_filename);
-                response.Dispose();
-                client.Dispose();
                 b = true;
             }
             catch (Exception e)
@@ -594,28 +604,30 @@ namespace CalreLio
 
             if (File.Exists(filePath))
             {
-                SftpClient client = new SftpClient(host, port, username, password);
-                try
+                using (SftpClient client = new SftpClient(host, port, username, password))
                 {
-                    client.Connect();
-
-                    using (var fileStream = File.OpenRead(filePath))
+                    try
                     {
-                        FileInfo fi = new FileInfo(filePath);
-                        // The third argument lets the upload overwrite an existing remote file.
-                        // The other SFTP methods call the two-argument form.
-                        client.UploadFile(fileStream, remoteFolder + fi.Name, true);
-                    }
-                }
-                catch (Exception e)
-                {
-                    logging.UpdateLogError("Not Connected / Upload failed");
-                    logging.UpdateLogError(e.ToString());
-                    return false;
-                }
-                client.Disconnect();
+                        client.Connect();
 
-                return true;
+                        using (var fileStream = File.OpenRead(filePath))
+                        {
+                            FileInfo fi = new FileInfo(filePath);
+                            // The third argument lets the upload overwrite an existing remote file.
+                            // The other SFTP methods call the two-argument form.
+                            client.UploadFile(fileStream, remoteFolder + fi.Name, true);
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        logging.UpdateLogError("Not Connected / Upload failed");
+                        logging.UpdateLogError(e.ToString());
+                        return false;
+                    }
+                    client.Disconnect();
+
+                    return true;
+                }
             }
             else
             {
@@ -652,40 +664,41 @@ namespace CalreLio
                         regionEndpoint = Amazon.RegionEndpoint.USWest2;
                     }
                     
-                    AmazonS3Client client = new AmazonS3Client(gv.AWS_ACCESS_KEY, gv.AWS_SECRET_KEY, gv.AWS_SESSION_TOKEN, regionEndpoint);
-                    ListObjectsRequest request = new ListObjectsRequest();
-                    request.BucketName = bucket;
-                    request.Prefix = sub_bucket;
-
-                    ListObjectsResponse response;
-                    do
+                    using (AmazonS3Client client = new AmazonS3Client(gv.AWS_ACCESS_KEY, gv.AWS_SECRET_KEY, gv.AWS_SESSION_TOKEN, regionEndpoint))
                     {
-                        response = client.ListObjects(request);
-                        foreach (S3Object o in response.S3Objects)
+                        ListObjectsRequest request = new ListObjectsRequest();
+                        request.BucketName = bucket;
+                        request.Prefix = sub_bucket;
+
+                        ListObjectsResponse response;
+                        do
                         {
-                            // Replace removes every occurrence of the prefix, not just the leading
-                            // one. The folder's own marker object, whose key equals the prefix,
-                            // becomes empty and is skipped.
-                            if (!sub_bucket.Equals("") && !o.Key.Replace(sub_bucket, "").Equals(""))
+                            response = client.ListObjects(request);
+                            foreach (S3Object o in response.S3Objects)
                             {
-                                files.Add(o.Key.Replace(sub_bucket, ""));
-                            }
-                            else
-                            {
-                                // With no prefix, keys ending in "/" are folder markers and are
-                                // left out.
-                                if (!o.Key.Substring(o.Key.Length - 1).Equals("/"))
+                                // Only the leading prefix is removed. The folder's own marker object,
+                                // whose key equals the prefix, becomes empty and is skipped.
+                                if (!sub_bucket.Equals("") && !o.Key.Substring(sub_bucket.Length).Equals(""))
                                 {
-                                    files.Add(o.Key);
+                                    files.Add(o.Key.Substring(sub_bucket.Length));
+                                }
+                                else
+                                {
+                                    // With no prefix, keys ending in "/" are folder markers and are
+                                    // left out.
+                                    if (!o.Key.Substring(o.Key.Length - 1).Equals("/"))
+                                    {
+                                        files.Add(o.Key);
+                                    }
                                 }
                             }
-                        }
 
-                        // ListObjects pages its results. NextMarker is set only when a delimiter
-                        // is used, so without one the next request gets a null marker while
-                        // IsTruncated stays true.
-                        request.Marker = response.NextMarker;
-                    } while (response.IsTruncated);
+                            // ListObjects pages its results. NextMarker is set only when a delimiter
+                            // is used, so without one the next request gets a null marker while
+                            // IsTruncated stays true.
+                            request.Marker = response.NextMarker;
+                        } while (response.IsTruncated);
+                    }
                 }
             }
             catch (Exception e)
@@ -713,33 +726,34 @@ namespace CalreLio
                     regionEndpoint = Amazon.RegionEndpoint.USWest2;
                 }
 
-                AmazonS3Client client = new AmazonS3Client(gv.AWS_ACCESS_KEY, gv.AWS_SECRET_KEY, gv.AWS_SESSION_TOKEN, regionEndpoint);
-
-                string key = S3_filename;
-                if (!sub_bucket.Equals(""))
+                using (AmazonS3Client client = new AmazonS3Client(gv.AWS_ACCESS_KEY, gv.AWS_SECRET_KEY, gv.AWS_SESSION_TOKEN, regionEndpoint))
                 {
-                    key = sub_bucket + "/" + S3_filename;
-                }
-
-                S3FileInfo s3Info = new S3FileInfo(client, bucket, key);
-
-                // A missing object returns "" without logging, the same value as a failed lookup,
-                // so callers cannot tell the two apart.
-                if (s3Info.Exists)
-                {                    
-                    GetObjectMetadataRequest getObjectMetadataRequest = new GetObjectMetadataRequest
+                    string key = S3_filename;
+                    if (!sub_bucket.Equals(""))
                     {
-                        BucketName = bucket,
-                        Key = key
-                    };
+                        key = sub_bucket + "/" + S3_filename;
+                    }
 
-                    GetObjectMetadataResponse getObjectMetadataResponse = client.GetObjectMetadata(getObjectMetadataRequest);
+                    S3FileInfo s3Info = new S3FileInfo(client, bucket, key);
 
-                    string Etag = getObjectMetadataResponse.ETag;
-                    // S3 returns the ETag wrapped in double quotes, and they are stripped here so
-                    // that it can be compared as a bare value.
-                    Etag = Etag.Trim(new Char[] { '"' });
-                    result = Etag;
+                    // A missing object returns "" without logging, the same value as a failed lookup,
+                    // so callers cannot tell the two apart.
+                    if (s3Info.Exists)
+                    {                    
+                        GetObjectMetadataRequest getObjectMetadataRequest = new GetObjectMetadataRequest
+                        {
+                            BucketName = bucket,
+                            Key = key
+                        };
+
+                        GetObjectMetadataResponse getObjectMetadataResponse = client.GetObjectMetadata(getObjectMetadataRequest);
+
+                        string Etag = getObjectMetadataResponse.ETag;
+                        // S3 returns the ETag wrapped in double quotes, and they are stripped here so
+                        // that it can be compared as a bare value.
+                        Etag = Etag.Trim(new Char[] { '"' });
+                        result = Etag;
+                    }
                 }
             }
             catch (Exception e)
@@ -767,22 +781,24 @@ namespace CalreLio
                     regionEndpoint = Amazon.RegionEndpoint.USWest2;
                 }
 
-                AmazonS3Client client = new AmazonS3Client(gv.AWS_ACCESS_KEY, gv.AWS_SECRET_KEY, gv.AWS_SESSION_TOKEN, regionEndpoint);
-
-                S3FileInfo s3Info = new S3FileInfo(client, s3_bucket, s3_key);
-
-                if (s3Info.Exists)
+                using (AmazonS3Client client = new AmazonS3Client(gv.AWS_ACCESS_KEY, gv.AWS_SECRET_KEY, gv.AWS_SESSION_TOKEN, regionEndpoint))
                 {
-                    // The text is rebuilt line by line with AppendLine, so line endings are
-                    // normalised to Environment.NewLine and a final newline is always added. A
-                    // missing object gives "".
-                    StreamReader configFile = s3Info.OpenText();
+                    S3FileInfo s3Info = new S3FileInfo(client, s3_bucket, s3_key);
 
-                    string line = "";
-
-                    while ((line = configFile.ReadLine()) != null)
+                    if (s3Info.Exists)
                     {
-                        content.AppendLine(line);
+                        // The text is rebuilt line by line with AppendLine, so line endings are
+                        // normalised to Environment.NewLine and a final newline is always added. A
+                        // missing object gives "".
+                        using (StreamReader configFile = s3Info.OpenText())
+                        {
+                            string line = "";
+
+                            while ((line = configFile.ReadLine()) != null)
+                            {
+                                content.AppendLine(line);
+                            }
+                        }
                     }
                 }
             }
@@ -811,25 +827,27 @@ namespace CalreLio
                     regionEndpoint = Amazon.RegionEndpoint.USWest2;
                 }
 
-                AmazonS3Client client = new AmazonS3Client(gv.AWS_ACCESS_KEY, gv.AWS_SECRET_KEY, gv.AWS_SESSION_TOKEN, regionEndpoint);
-
-                string s3_key = s3_filename;
-                if (!sub_bucket.Equals(""))
+                using (AmazonS3Client client = new AmazonS3Client(gv.AWS_ACCESS_KEY, gv.AWS_SECRET_KEY, gv.AWS_SESSION_TOKEN, regionEndpoint))
                 {
-                    s3_key = sub_bucket + "/" + s3_filename;
-                }
-
-                S3FileInfo s3Info = new S3FileInfo(client, bucket, s3_key);
-
-                if (s3Info.Exists)
-                {
-                    StreamReader configFile = s3Info.OpenText();
-
-                    string line = "";
-
-                    while ((line = configFile.ReadLine()) != null)
+                    string s3_key = s3_filename;
+                    if (!sub_bucket.Equals(""))
                     {
-                        content.AppendLine(line);
+                        s3_key = sub_bucket + "/" + s3_filename;
+                    }
+
+                    S3FileInfo s3Info = new S3FileInfo(client, bucket, s3_key);
+
+                    if (s3Info.Exists)
+                    {
+                        using (StreamReader configFile = s3Info.OpenText())
+                        {
+                            string line = "";
+
+                            while ((line = configFile.ReadLine()) != null)
+                            {
+                                content.AppendLine(line);
+                            }
+                        }
                     }
                 }
             }
@@ -884,12 +902,12 @@ namespace CalreLio
                     ListObjectsResponse response = client.ListObjects(listRequest);
                     foreach (S3Object o in response.S3Objects)
                     {
-                        // With an empty sub bucket, the text being removed is "/", which strips
-                        // every slash from the key. A nested key such as "a/b.txt" then becomes
-                        // "ab.txt" and cannot be fetched again below.
-                        if (!o.Key.Replace(sub_bucket + "/", "").Equals(""))
+                        // Only the leading "sub_bucket/" is removed. With an empty sub bucket the
+                        // key is kept whole, so a nested key such as "a/b.txt" is fetched as it is.
+                        string name = sub_bucket.Equals("") ? o.Key : o.Key.Substring(sub_bucket.Length + 1);
+                        if (!name.Equals(""))
                         {
-                            files.Add(o.Key.Replace(sub_bucket + "/", ""));
+                            files.Add(name);
                         }
                     }
 

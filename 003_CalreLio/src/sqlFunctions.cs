@@ -315,6 +315,7 @@ namespace CalreLio
             catch (Exception e)
             {
                 logging.UpdateLogError("odbcCmd - " + e.ToString());
+                ds = null;
             }
 
             return ds;
@@ -478,16 +479,16 @@ namespace CalreLio
                 {
                     if (gv.useWindowsAuth.ToUpper().Equals("1"))
                     {
-                        // A backslash in DataSource picks the plain Data Source form. Both
-                        // non-Windows branches below build the same TNS descriptor using DBname as
-                        // the service name.
+                        // A backslash in DataSource picks the plain Data Source form. A plain host
+                        // gets the same TNS descriptor as the non-Windows branches below, using
+                        // DBname as the service name.
                         if (gv.DataSource.IndexOf("\\") > 0)
                         {
                             conn.ConnectionString = @"Data Source=" + gv.DataSource + ";Integrated Security=SSPI;Pooling=False;";
                         }
                         else
                         {
-                            conn.ConnectionString = @"Data Source=" + gv.DataSource + "," + gv.DataSourcePort + ";Integrated Security=SSPI;Pooling=False;";
+                            conn.ConnectionString = @"Data Source=(DESCRIPTION=(ADDRESS_LIST=(ADDRESS=(PROTOCOL=TCP)(HOST=" + gv.DataSource + ")(PORT=" + gv.DataSourcePort + ")))(CONNECT_DATA=(SERVER=DEDICATED)(SERVICE_NAME=" + gv.DBname + ")));Integrated Security=SSPI;Pooling=False;";
                         }
                     }
                     else
@@ -1519,7 +1520,7 @@ namespace CalreLio
                         }
                         else
                         {
-                            conn.ConnectionString = @"Data Source=" + gv.DataSource + "," + gv.DataSourcePort + ";Integrated Security=SSPI;Pooling=False;";
+                            conn.ConnectionString = @"Data Source=(DESCRIPTION=(ADDRESS_LIST=(ADDRESS=(PROTOCOL=TCP)(HOST=" + gv.DataSource + ")(PORT=" + gv.DataSourcePort + ")))(CONNECT_DATA=(SERVER=DEDICATED)(SERVICE_NAME=" + gv.DBname + ")));Integrated Security=SSPI;Pooling=False;";
                         }
                     }
                     else
@@ -1953,9 +1954,8 @@ namespace CalreLio
 
         /// <summary>
         /// Builds a part name by putting "_" and the counter between the base name and the
-        /// extension, so "export.txt" with counter 2 gives "export_2.txt". Only the file name is
-        /// returned, with no directory, so later parts are written relative to the current working
-        /// directory rather than next to the first file.
+        /// extension, so "export.txt" with counter 2 gives "export_2.txt", in the first file's
+        /// folder.
         /// </summary>
         public string inc_filename(string input, int counter)
         {
@@ -1964,14 +1964,14 @@ namespace CalreLio
             extn = fi.Extension;
             fname = fi.Name.Substring(0, (fi.Name.Length - fi.Extension.Length)) + "_" + counter.ToString() + extn;
 
-            return fname;
+            return Path.Combine(fi.DirectoryName, fname);
         }
 
         /// <summary>
         /// Uploads one finished part file and then deletes the local copy. The caller has to close
         /// the writer first, or the file may still be locked or not fully flushed. A missing file
-        /// returns false and nothing is uploaded. The local file is deleted even when the upload
-        /// fails, and the "uploaded_log" entry is written only on success.
+        /// returns false and nothing is uploaded. A part whose upload fails is kept, and the
+        /// "uploaded_log" entry is written only on success.
         /// </summary>
         public bool partial_upload(GVariables gv, Newtonsoft.Json.Linq.JObject limit_parm, string current_filename)
         {
@@ -2002,7 +2002,10 @@ namespace CalreLio
                 {
                     // Any delete error is logged and swallowed, so the upload result decides the
                     // return value and a locked file is simply left on disk.
-                    File.Delete(current_filename);
+                    if (result)
+                    {
+                        File.Delete(current_filename);
+                    }
                 }
                 catch (Exception e)
                 {

@@ -153,7 +153,7 @@ namespace CalreLio
                 // time.
                 string dummy_dt = DateTime.UtcNow.ToString("yyyyMMddHHmmssffffff");
                 string filename = dummy_dt + "_[to]_" + Guid.NewGuid().ToString("N") + ".txt";
-                string filepath = gv.processFolder + filename;
+                string filepath = gv.processFolder + element_name + @"\" + filename;
                 if (sql.sqlExport(gv, sql_statement, null, null, filepath, null))
                 {
                     //check empty files
@@ -244,9 +244,9 @@ namespace CalreLio
             {
                 using (MD5 md5 = MD5.Create())
                 {
-                    // The hash is computed over ASCII bytes, so the text is reduced to ASCII
-                    // before hashing.
-                    byte[] inputBytes = Encoding.ASCII.GetBytes(input);
+                    // The hash is computed over the text's UTF-8 bytes, so a change in any
+                    // character changes the hash.
+                    byte[] inputBytes = Encoding.UTF8.GetBytes(input);
                     byte[] hashBytes = md5.ComputeHash(inputBytes);
 
                     // Convert the byte array to hexadecimal string
