@@ -39,6 +39,35 @@ namespace Enterprise.Tests
         }
 
         [Fact]
+        public void Datavant_tokenization_keeps_the_files_whose_upload_failed()
+        {
+            var gv = agent();
+            gv.FAILOVER_BUCKET = "no-such-failover-bucket";
+            string input = gv.processFolder + "demo.txt", output = gv.processFolder + "demo_deid.txt";
+            File.WriteAllText(input, "Ann|Lee|1970-01-02\n");
+
+            Assert.True(filefunc.datavant_tokenization_v4(gv, new webFunctions(), new s3Function(), "", "no-such-bucket", gv.AWS_SUB_BUCKET, "us-east-1", "pw", datavant, gv.processFolder + "auth.txt", "org", "cfg", "", input, output, gv.processFolder + "dev.log", gv.processFolder + "token.log"));
+
+            Assert.True(File.Exists(input) && File.Exists(output) && File.Exists(gv.processFolder + "dev.log") && File.Exists(gv.processFolder + "token.log"));
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task The_Datavant_calls_read_all_that_the_tool_prints()
+        {
+            var gv = agent();
+            string noisy = gv.processFolder + "noisy-tool";
+            File.WriteAllText(noisy, "#!/bin/sh\nhead -c 300000 /dev/zero | tr '\\0' x\n");
+            System.Diagnostics.Process.Start("chmod", "+x " + noisy).WaitForExit();
+            string x = gv.processFolder + "x.txt";
+
+            var calls = System.Threading.Tasks.Task.Run(() => filefunc.datavant_deid_v4(noisy, gv.processFolder + "no-auth.txt", "org", "cfg", x, x, x, x)
+                && filefunc.datavant_deid("pw", noisy, "auth", "org", "cfg", x, x, x, x) && filefunc.datavant_link("pw", noisy, "auth", "org", x, x, "partner"));
+
+            Assert.Same(calls, await System.Threading.Tasks.Task.WhenAny(calls, System.Threading.Tasks.Task.Delay(60000)));
+            Assert.True(await calls);
+        }
+
+        [Fact]
         public void The_older_Datavant_calls_tokenize_and_link_through_the_tool()
         {
             var gv = agent();

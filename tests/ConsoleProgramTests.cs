@@ -42,6 +42,18 @@ namespace Enterprise.Tests
             Assert.Equal("", unknown.Trim());
         }
 
+        [Theory]
+        [InlineData("agent-key-adv0710", "true")]
+        [InlineData("agent-key-adv0800", "true")]
+        [InlineData("agent-key-odbc", "true")]
+        [InlineData("agent-key-oracle", "false")]
+        public void DatabaseAccess_prints_the_error_of_a_failed_statement_on_each_engine(string key, string return_expected)
+        {
+            string[] output = Env.run("DatabaseAccess.exe", key, return_expected, "UPDATE no_such_table SET id = 1").Trim().Split('\n');
+
+            Assert.Contains("no_such_table' doesn't exist", output[output.Length - 1]);
+        }
+
         [Fact]
         public void DatabaseAccess_lists_the_tables_for_SCHEMA_through_the_Advantage_7_10_library()
         {
@@ -77,6 +89,20 @@ namespace Enterprise.Tests
             string[] row = File.ReadAllLines(output_file)[0].Split('|');
             Assert.Equal("XOR1", row[0]);
             Assert.Matches("^[A-Z0-9]{19}2[A-Z0-9]{19}$", row[1]);
+        }
+
+        [Fact]
+        public void ROI_Helper_runs_with_a_malformed_timer_setting_and_removes_its_raw_export_when_a_row_fails()
+        {
+            Env.s3_put("roi", "queries/roi_c.sql", "SELECT id, name FROM da_patients ORDER BY id");
+            string output_file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".txt");
+            string failing_file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".txt");
+
+            Env.run("ROI_Helper.exe", "agent-key-badtimer", "AR", "n", "number", "1", "", "", output_file, "roi", "queries/roi_c.sql", "us-east-1");
+            Env.run("ROI_Helper.exe", "agent-key-1", "AR", "n", "number", "9", "", "", failing_file, "roi", "queries/roi_c.sql", "us-east-1");
+
+            Assert.Equal(2, File.ReadAllLines(output_file).Length);
+            Assert.False(File.Exists(failing_file + ".temp"));
         }
 
         [Fact]

@@ -17,10 +17,11 @@ namespace Enterprise.Tests
             gv.jumpConnectAddress = Env.api.Replace("jumpagent", "jumpconnect");
             string doc = gv.processFolder + "scan.pdf";
             File.WriteAllText(doc, "document body");
+            // the last row's document is missing, so its upload fails
             Env.mariadb("CREATE TABLE IF NOT EXISTS ng_docs (client_id INT, person_id VARCHAR(40), document_path VARCHAR(200), new_filename VARCHAR(80), doc_desc VARCHAR(40));"
-                + "INSERT INTO ng_docs VALUES (21, 'P-1', '" + doc + "', '" + run + ".pdf', 'Lab');");
+                + "INSERT INTO ng_docs VALUES (21, 'P-1', '" + doc + "', '" + run + ".pdf', 'Lab'), (21, 'P-2', '" + doc + ".missing', '" + run + "_missing.pdf', 'Lab');");
 
-            bool reported = new documentFunctions().getDocuments(gv, new sqlFunctions(), new webFunctions(), new s3Function(), "NextGen", "SELECT * FROM ng_docs WHERE doc_desc = '%%document_desc%%' %%custom_filter%%", "", "Lab", "AND new_filename = '" + run + ".pdf'");
+            bool reported = new documentFunctions().getDocuments(gv, new sqlFunctions(), new webFunctions(), new s3Function(), "NextGen", "SELECT * FROM ng_docs WHERE doc_desc = '%%document_desc%%' %%custom_filter%%", "", "Lab", "AND new_filename LIKE '" + run + "%' ORDER BY new_filename");
 
             Assert.True(reported);
             Assert.Equal(new[] { run + "/" + run + ".pdf" }, Env.s3_keys(gv.s3_doc_bucket, run));

@@ -68,6 +68,12 @@ namespace Enterprise.Tests
         }
     
         [Fact]
+        public void A_failed_Advantage_query_answers_null_not_an_empty_result()
+        {
+            Assert.Null(new sqlFunctions().ConnectToSqlTimeout(Env.gv("ADVANTAGEDB0800"), "0", "SELECT * FROM no_such_table", null, null, false));
+        }
+
+        [Fact]
         public void Parameters_are_bound_by_name_and_the_DBNull_text_sends_a_null()
         {
             var gv = Env.gv();

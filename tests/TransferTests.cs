@@ -44,6 +44,22 @@ namespace Enterprise.Tests
             Assert.Equal(new[] { "7" }, File.ReadAllLines(part));
         }
 
+        [Theory]
+        [InlineData("MYSQL")]
+        [InlineData("ADVANTAGEDB0800")]
+        public void Parts_whose_upload_fails_stay_beside_the_export(string db_type)
+        {
+            var gv = Env.gv(db_type);
+            gv.FAILOVER_BUCKET = "no-such-failover-bucket";
+            JObject failing = limit(gv, "parts");
+            failing["s3_bucket"] = "no-such-bucket";
+
+            new sqlFunctions().sqlExportTimeout(gv, "SELECT id FROM xfer_rows ORDER BY id", null, null, gv.processFolder + "rows.txt", false, failing);
+
+            Assert.Equal(new[] { "1\n2\n3\n", "4\n5\n6\n", "7\n" }, new[] { "rows.txt", "rows_1.txt", "rows_2.txt" }.Select(n => Env.read(gv.processFolder + n)));
+            Assert.False(File.Exists(gv.processFolder + "uploaded.log"));
+        }
+
         [Fact]
         public void ROI_Helpers_own_export_with_a_row_limit_uploads_each_part_to_S3()
         {
@@ -58,6 +74,32 @@ namespace Enterprise.Tests
             Assert.Equal(true, exported);
             Assert.Equal(new[] { "roi.txt", "roi_1.txt", "roi_2.txt" }, File.ReadAllLines(gv.processFolder + "uploaded.log"));
             Assert.Equal(3, Env.s3_keys("exports", sub_bucket).Count);
+
+            // with no sub bucket the parts go to the bucket's top
+            roi.GetType("ROI_Helper.sql").GetMethod("sqlExport", flags).Invoke(null, new object[] { conn_info, "SELECT id FROM xfer_rows ORDER BY id", null, null, gv.processFolder + sub_bucket + ".txt", false, limit(gv, "") });
+            Assert.Equal(new[] { sub_bucket + ".txt", sub_bucket + "_1.txt", sub_bucket + "_2.txt" }, Env.s3_keys("exports", sub_bucket + ".").Concat(Env.s3_keys("exports", sub_bucket + "_")).OrderBy(k => k));
+
+            // a failed upload keeps its part beside the export and fails the export
+            JObject failing = limit(gv, sub_bucket);
+            failing["s3_bucket"] = "no-such-bucket";
+            exported = roi.GetType("ROI_Helper.sql").GetMethod("sqlExport", flags).Invoke(null, new object[] { conn_info, "SELECT id FROM xfer_rows ORDER BY id", null, null, gv.processFolder + "kept.txt", false, failing });
+            Assert.Equal(false, exported);
+            Assert.Equal(new[] { "1\n2\n3\n", "4\n5\n6\n", "7\n" }, new[] { "kept.txt", "kept_1.txt", "kept_2.txt" }.Select(n => Env.read(gv.processFolder + n)));
+        }
+
+        [Fact]
+        public void Updates_download_whole_keys_when_there_is_no_sub_bucket()
+        {
+            var gv = Env.gv();
+            string bucket = "updates-" + Guid.NewGuid().ToString("N");
+            using (var client = Env.s3()) { client.PutBucket(bucket); }
+            Env.s3_put(bucket, "JumpAgent.exe.config", "top");
+            Env.s3_put(bucket, "lib/x.dll", "nested");
+
+            Assert.True(new s3Function().downloadUpdatesS3("testing", "testing", "testing", "us-east-1", bucket, "", gv.processFolder));
+
+            Assert.Equal("top", File.ReadAllText(gv.processFolder + "JumpAgent.exe.config"));
+            Assert.Equal("nested", File.ReadAllText(gv.processFolder + "lib/x.dll"));
         }
 
         [Fact]
