@@ -68,13 +68,11 @@ namespace CalreLio
 			// The settings are read before the file is checked, so an unset or empty "successDir"
 			// throws here even when the file does not exist. The normalised value is not used
 			// later in this method.
-			bool flagSuccessDir = !successDir.Substring(successDir.Length - 1).Equals("\\");
-			if (flagSuccessDir)
+			if (!successDir.Substring(successDir.Length - 1).Equals("\\"))
 			{
 				successDir += "\\";
 			}
-			bool flag = File.Exists(filename);
-			if (flag)
+			if (File.Exists(filename))
 			{
 				try
 				{
@@ -82,32 +80,30 @@ namespace CalreLio
 					string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(filename);
 					for (int i = 0; i < pdfDocument.PageCount; i++)
 					{
-						PdfSharp.Pdf.PdfDocument pdfDocument2 = new PdfSharp.Pdf.PdfDocument();
-						pdfDocument2.Version = pdfDocument.Version;
+						PdfSharp.Pdf.PdfDocument pageDocument = new PdfSharp.Pdf.PdfDocument();
+						pageDocument.Version = pdfDocument.Version;
 						// Pages are numbered from 1 and padded to five digits, such as 00007, so
 						// the output names sort in page order.
-						pdfDocument2.Info.Title = string.Format("Page {0} of {1}", (i + 1).ToString().PadLeft(5, '0'), pdfDocument.Info.Title);
-						pdfDocument2.Info.Creator = pdfDocument.Info.Creator;
+						pageDocument.Info.Title = string.Format("Page {0} of {1}", (i + 1).ToString().PadLeft(5, '0'), pdfDocument.Info.Title);
+						pageDocument.Info.Creator = pdfDocument.Info.Creator;
 						// The file is opened in Import mode, which lets its pages be added to a
 						// new document.
-						pdfDocument2.AddPage(pdfDocument.Pages[i]);
-						string text = string.Format("{0} - Page {1}.pdf", fileNameWithoutExtension, (i + 1).ToString().PadLeft(5, '0'));
-						pdfDocument2.Save(processDir + text);
+						pageDocument.AddPage(pdfDocument.Pages[i]);
+						string pageFileName = string.Format("{0} - Page {1}.pdf", fileNameWithoutExtension, (i + 1).ToString().PadLeft(5, '0'));
+						pageDocument.Save(processDir + pageFileName);
 					}
 				}
 				catch (Exception ex)
 				{
 					string failDir = ConfigurationManager.AppSettings["failDir"];
-					bool flagFailDir = !failDir.Substring(failDir.Length - 1).Equals("\\");
-					if (flagFailDir)
+					if (!failDir.Substring(failDir.Length - 1).Equals("\\"))
 					{
 						failDir += "\\";
 					}
 					logging.UpdateLogError(ex.ToString());
 					logging.UpdateLogError("Unable to process file");
 					FileInfo fileInfo = new FileInfo(filename);
-					bool flagExists = Directory.Exists(failDir);
-					if (flagExists)
+					if (Directory.Exists(failDir))
 					{
 						fileInfo.CopyTo(failDir + fileInfo.Name, true);
 						// The delete happens only after CopyTo succeeds. If the copy throws, the
@@ -126,478 +122,422 @@ namespace CalreLio
 
 		public static Regex getFileFormat(string fileExt)
 		{
-			Regex regex = null;
-			string text = fileExt;
-			string text2 = ConfigurationManager.AppSettings["FF1"];
-			string text3 = ConfigurationManager.AppSettings["FF2"];
-			string text4 = ConfigurationManager.AppSettings["FF3"];
-			string text5 = ConfigurationManager.AppSettings["FF4"];
-			string text6 = ConfigurationManager.AppSettings["FF5"];
-			string text7 = ConfigurationManager.AppSettings["FF6"];
-			string text8 = ConfigurationManager.AppSettings["SS1"];
-			string text9 = ConfigurationManager.AppSettings["SS2"];
-			string text10 = ConfigurationManager.AppSettings["SS3"];
-			string text11 = ConfigurationManager.AppSettings["SS4"];
-			string text12 = ConfigurationManager.AppSettings["SS5"];
-			string text13 = ConfigurationManager.AppSettings["SS6"];
-			string text14 = "";
-			string text15 = "";
-			string text16 = "";
-			string text17 = "";
-			string text18 = "";
-			string text19 = "";
-			string text20 = "";
-			string text21 = "";
-			string text22 = "";
-			string text23 = "";
-			string text24 = "";
-			string text25 = "";
+			string ff1 = ConfigurationManager.AppSettings["FF1"];
+			string ff2 = ConfigurationManager.AppSettings["FF2"];
+			string ff3 = ConfigurationManager.AppSettings["FF3"];
+			string ff4 = ConfigurationManager.AppSettings["FF4"];
+			string ff5 = ConfigurationManager.AppSettings["FF5"];
+			string ff6 = ConfigurationManager.AppSettings["FF6"];
+			string ss1 = ConfigurationManager.AppSettings["SS1"];
+			string ss2 = ConfigurationManager.AppSettings["SS2"];
+			string ss3 = ConfigurationManager.AppSettings["SS3"];
+			string ss4 = ConfigurationManager.AppSettings["SS4"];
+			string ss5 = ConfigurationManager.AppSettings["SS5"];
+			string ss6 = ConfigurationManager.AppSettings["SS6"];
+			string ff1Pattern = "";
+			string ff2Pattern = "";
+			string ff3Pattern = "";
+			string ff4Pattern = "";
+			string ff5Pattern = "";
+			string ff6Pattern = "";
+			string ss1Separator = "";
+			string ss2Separator = "";
+			string ss3Separator = "";
+			string ss4Separator = "";
+			string ss5Separator = "";
+			string ss6Separator = "";
 			// The same slot-to-pattern mapping repeats for FF1 through FF6. Name and "Skip" slots
 			// take letters, digits, hyphen, parentheses, apostrophe and space. Date and number
 			// slots take digits only. "Remove" takes nothing. Any other value, including an unset
 			// one, falls through to a three-part hyphenated digit pattern. An unset key is null,
 			// and the Equals call then throws.
-			bool flag = text2.Equals("First Name") || text2.Equals("Skip");
-			if (flag)
+			if (ff1.Equals("First Name") || ff1.Equals("Skip"))
 			{
-				text14 = "[A-Za-z0-9-()' ]+";
+				ff1Pattern = "[A-Za-z0-9-()' ]+";
 			}
 			else
 			{
-				bool flag2 = text2.Equals("Last Name") || text2.Equals("Document Name");
-				if (flag2)
+				if (ff1.Equals("Last Name") || ff1.Equals("Document Name"))
 				{
-					text14 = "[A-Za-z0-9-()' ]+";
+					ff1Pattern = "[A-Za-z0-9-()' ]+";
 				}
 				else
 				{
-					bool flag3 = text2.Equals("DOB YYYYMMDD") || text2.Equals("DOB MMDDYYYY") || text2.Equals("DOS YYYYMMDD") || text2.Equals("DOS MMDDYYYY") || text2.Equals("Encounter Number") || text2.Equals("Medical Record Number");
-					if (flag3)
+					if (ff1.Equals("DOB YYYYMMDD") || ff1.Equals("DOB MMDDYYYY") || ff1.Equals("DOS YYYYMMDD") || ff1.Equals("DOS MMDDYYYY") || ff1.Equals("Encounter Number") || ff1.Equals("Medical Record Number"))
 					{
-						text14 = "[0-9]+";
+						ff1Pattern = "[0-9]+";
 					}
 					else
 					{
-						bool flag4 = text2.Equals("Remove");
-						if (flag4)
+						if (ff1.Equals("Remove"))
 						{
-							text14 = "";
+							ff1Pattern = "";
 						}
 						else
 						{
-							text14 = "[0-9]+-[0-9]+-[0-9]+";
+							ff1Pattern = "[0-9]+-[0-9]+-[0-9]+";
 						}
 					}
 				}
 			}
-			bool flag5 = text3.Equals("First Name") || text3.Equals("Skip");
-			if (flag5)
+			if (ff2.Equals("First Name") || ff2.Equals("Skip"))
 			{
-				text15 = "[A-Za-z0-9-()' ]+";
+				ff2Pattern = "[A-Za-z0-9-()' ]+";
 			}
 			else
 			{
-				bool flag6 = text3.Equals("Last Name") || text3.Equals("Document Name");
-				if (flag6)
+				if (ff2.Equals("Last Name") || ff2.Equals("Document Name"))
 				{
-					text15 = "[A-Za-z0-9-()' ]+";
+					ff2Pattern = "[A-Za-z0-9-()' ]+";
 				}
 				else
 				{
-					bool flag7 = text3.Equals("DOB YYYYMMDD") || text3.Equals("DOB MMDDYYYY") || text3.Equals("DOS YYYYMMDD") || text3.Equals("DOS MMDDYYYY") || text3.Equals("Encounter Number") || text3.Equals("Medical Record Number");
-					if (flag7)
+					if (ff2.Equals("DOB YYYYMMDD") || ff2.Equals("DOB MMDDYYYY") || ff2.Equals("DOS YYYYMMDD") || ff2.Equals("DOS MMDDYYYY") || ff2.Equals("Encounter Number") || ff2.Equals("Medical Record Number"))
 					{
-						text15 = "[0-9]+";
+						ff2Pattern = "[0-9]+";
 					}
 					else
 					{
-						bool flag8 = text3.Equals("Remove");
-						if (flag8)
+						if (ff2.Equals("Remove"))
 						{
-							text15 = "";
+							ff2Pattern = "";
 						}
 						else
 						{
-							text15 = "[0-9]+-[0-9]+-[0-9]+";
+							ff2Pattern = "[0-9]+-[0-9]+-[0-9]+";
 						}
 					}
 				}
 			}
-			bool flag9 = text4.Equals("First Name") || text4.Equals("Skip");
-			if (flag9)
+			if (ff3.Equals("First Name") || ff3.Equals("Skip"))
 			{
-				text16 = "[A-Za-z0-9-()' ]+";
+				ff3Pattern = "[A-Za-z0-9-()' ]+";
 			}
 			else
 			{
-				bool flag10 = text4.Equals("Last Name") || text4.Equals("Document Name");
-				if (flag10)
+				if (ff3.Equals("Last Name") || ff3.Equals("Document Name"))
 				{
-					text16 = "[A-Za-z0-9-()' ]+";
+					ff3Pattern = "[A-Za-z0-9-()' ]+";
 				}
 				else
 				{
-					bool flag11 = text4.Equals("DOB YYYYMMDD") || text4.Equals("DOB MMDDYYYY") || text4.Equals("DOS YYYYMMDD") || text4.Equals("DOS MMDDYYYY") || text4.Equals("Encounter Number") || text4.Equals("Medical Record Number");
-					if (flag11)
+					if (ff3.Equals("DOB YYYYMMDD") || ff3.Equals("DOB MMDDYYYY") || ff3.Equals("DOS YYYYMMDD") || ff3.Equals("DOS MMDDYYYY") || ff3.Equals("Encounter Number") || ff3.Equals("Medical Record Number"))
 					{
-						text16 = "[0-9]+";
+						ff3Pattern = "[0-9]+";
 					}
 					else
 					{
-						bool flag12 = text4.Equals("Remove");
-						if (flag12)
+						if (ff3.Equals("Remove"))
 						{
-							text16 = "";
+							ff3Pattern = "";
 						}
 						else
 						{
-							text16 = "[0-9]+-[0-9]+-[0-9]+";
+							ff3Pattern = "[0-9]+-[0-9]+-[0-9]+";
 						}
 					}
 				}
 			}
-			bool flag13 = text5.Equals("First Name") || text5.Equals("Skip");
-			if (flag13)
+			if (ff4.Equals("First Name") || ff4.Equals("Skip"))
 			{
-				text17 = "[A-Za-z0-9-()' ]+";
+				ff4Pattern = "[A-Za-z0-9-()' ]+";
 			}
 			else
 			{
-				bool flag14 = text5.Equals("Last Name") || text5.Equals("Document Name");
-				if (flag14)
+				if (ff4.Equals("Last Name") || ff4.Equals("Document Name"))
 				{
-					text17 = "[A-Za-z0-9-()' ]+";
+					ff4Pattern = "[A-Za-z0-9-()' ]+";
 				}
 				else
 				{
-					bool flag15 = text5.Equals("DOB YYYYMMDD") || text5.Equals("DOB MMDDYYYY") || text5.Equals("DOS YYYYMMDD") || text5.Equals("DOS MMDDYYYY") || text5.Equals("Encounter Number") || text5.Equals("Medical Record Number");
-					if (flag15)
+					if (ff4.Equals("DOB YYYYMMDD") || ff4.Equals("DOB MMDDYYYY") || ff4.Equals("DOS YYYYMMDD") || ff4.Equals("DOS MMDDYYYY") || ff4.Equals("Encounter Number") || ff4.Equals("Medical Record Number"))
 					{
-						text17 = "[0-9]+";
+						ff4Pattern = "[0-9]+";
 					}
 					else
 					{
-						bool flag16 = text5.Equals("Remove");
-						if (flag16)
+						if (ff4.Equals("Remove"))
 						{
-							text17 = "";
+							ff4Pattern = "";
 						}
 						else
 						{
-							text17 = "[0-9]+-[0-9]+-[0-9]+";
+							ff4Pattern = "[0-9]+-[0-9]+-[0-9]+";
 						}
 					}
 				}
 			}
-			bool flag17 = text6.Equals("First Name") || text6.Equals("Skip");
-			if (flag17)
+			if (ff5.Equals("First Name") || ff5.Equals("Skip"))
 			{
-				text18 = "[A-Za-z0-9-()' ]+";
+				ff5Pattern = "[A-Za-z0-9-()' ]+";
 			}
 			else
 			{
-				bool flag18 = text6.Equals("Last Name") || text6.Equals("Document Name");
-				if (flag18)
+				if (ff5.Equals("Last Name") || ff5.Equals("Document Name"))
 				{
-					text18 = "[A-Za-z0-9-()' ]+";
+					ff5Pattern = "[A-Za-z0-9-()' ]+";
 				}
 				else
 				{
-					bool flag19 = text6.Equals("DOB YYYYMMDD") || text6.Equals("DOB MMDDYYYY") || text6.Equals("DOS YYYYMMDD") || text6.Equals("DOS MMDDYYYY") || text6.Equals("Encounter Number") || text6.Equals("Medical Record Number");
-					if (flag19)
+					if (ff5.Equals("DOB YYYYMMDD") || ff5.Equals("DOB MMDDYYYY") || ff5.Equals("DOS YYYYMMDD") || ff5.Equals("DOS MMDDYYYY") || ff5.Equals("Encounter Number") || ff5.Equals("Medical Record Number"))
 					{
-						text18 = "[0-9]+";
+						ff5Pattern = "[0-9]+";
 					}
 					else
 					{
-						bool flag20 = text6.Equals("Remove");
-						if (flag20)
+						if (ff5.Equals("Remove"))
 						{
-							text18 = "";
+							ff5Pattern = "";
 						}
 						else
 						{
-							text18 = "[0-9]+-[0-9]+-[0-9]+";
+							ff5Pattern = "[0-9]+-[0-9]+-[0-9]+";
 						}
 					}
 				}
 			}
-			bool flag21 = text7.Equals("First Name") || text7.Equals("Skip");
-			if (flag21)
+			if (ff6.Equals("First Name") || ff6.Equals("Skip"))
 			{
-				text19 = "[A-Za-z0-9-()' ]+";
+				ff6Pattern = "[A-Za-z0-9-()' ]+";
 			}
 			else
 			{
-				bool flag22 = text7.Equals("Last Name") || text7.Equals("Document Name");
-				if (flag22)
+				if (ff6.Equals("Last Name") || ff6.Equals("Document Name"))
 				{
-					text19 = "[A-Za-z0-9-()' ]+";
+					ff6Pattern = "[A-Za-z0-9-()' ]+";
 				}
 				else
 				{
-					bool flag23 = text7.Equals("DOB YYYYMMDD") || text7.Equals("DOB MMDDYYYY") || text7.Equals("DOS YYYYMMDD") || text7.Equals("DOS MMDDYYYY") || text7.Equals("Encounter Number") || text7.Equals("Medical Record Number");
-					if (flag23)
+					if (ff6.Equals("DOB YYYYMMDD") || ff6.Equals("DOB MMDDYYYY") || ff6.Equals("DOS YYYYMMDD") || ff6.Equals("DOS MMDDYYYY") || ff6.Equals("Encounter Number") || ff6.Equals("Medical Record Number"))
 					{
-						text19 = "[0-9]+";
+						ff6Pattern = "[0-9]+";
 					}
 					else
 					{
-						bool flag24 = text7.Equals("Remove");
-						if (flag24)
+						if (ff6.Equals("Remove"))
 						{
-							text19 = "";
+							ff6Pattern = "";
 						}
 						else
 						{
-							text19 = "[0-9]+-[0-9]+-[0-9]+";
+							ff6Pattern = "[0-9]+-[0-9]+-[0-9]+";
 						}
 					}
 				}
 			}
 			// The same separator mapping repeats for SS1 through SS6. A value outside the five
 			// names listed gives an empty separator.
-			bool flag25 = text8.Equals("Comma");
-			if (flag25)
+			if (ss1.Equals("Comma"))
 			{
-				text20 = ",";
+				ss1Separator = ",";
 			}
 			else
 			{
-				bool flag26 = text8.Equals("Space");
-				if (flag26)
+				if (ss1.Equals("Space"))
 				{
-					text20 = " ";
+					ss1Separator = " ";
 				}
 				else
 				{
-					bool flag27 = text8.Equals("Comma Space");
-					if (flag27)
+					if (ss1.Equals("Comma Space"))
 					{
-						text20 = ", ";
+						ss1Separator = ", ";
 					}
 					else
 					{
-						bool flag28 = text8.Equals("Underscore");
-						if (flag28)
+						if (ss1.Equals("Underscore"))
 						{
-							text20 = "_";
+							ss1Separator = "_";
 						}
 						else
 						{
-							bool flag29 = text8.Equals("Period");
-							if (flag29)
+							if (ss1.Equals("Period"))
 							{
-								text20 = ".";
+								ss1Separator = ".";
 							}
 							else
 							{
-								text20 = "";
+								ss1Separator = "";
 							}
 						}
 					}
 				}
 			}
-			bool flag30 = text9.Equals("Comma");
-			if (flag30)
+			if (ss2.Equals("Comma"))
 			{
-				text21 = ",";
+				ss2Separator = ",";
 			}
 			else
 			{
-				bool flag31 = text9.Equals("Space");
-				if (flag31)
+				if (ss2.Equals("Space"))
 				{
-					text21 = " ";
+					ss2Separator = " ";
 				}
 				else
 				{
-					bool flag32 = text9.Equals("Comma Space");
-					if (flag32)
+					if (ss2.Equals("Comma Space"))
 					{
-						text21 = ", ";
+						ss2Separator = ", ";
 					}
 					else
 					{
-						bool flag33 = text9.Equals("Underscore");
-						if (flag33)
+						if (ss2.Equals("Underscore"))
 						{
-							text21 = "_";
+							ss2Separator = "_";
 						}
 						else
 						{
-							bool flag34 = text9.Equals("Period");
-							if (flag34)
+							if (ss2.Equals("Period"))
 							{
-								text21 = ".";
+								ss2Separator = ".";
 							}
 							else
 							{
-								text21 = "";
+								ss2Separator = "";
 							}
 						}
 					}
 				}
 			}
-			bool flag35 = text10.Equals("Comma");
-			if (flag35)
+			if (ss3.Equals("Comma"))
 			{
-				text22 = ",";
+				ss3Separator = ",";
 			}
 			else
 			{
-				bool flag36 = text10.Equals("Space");
-				if (flag36)
+				if (ss3.Equals("Space"))
 				{
-					text22 = " ";
+					ss3Separator = " ";
 				}
 				else
 				{
-					bool flag37 = text10.Equals("Comma Space");
-					if (flag37)
+					if (ss3.Equals("Comma Space"))
 					{
-						text22 = ", ";
+						ss3Separator = ", ";
 					}
 					else
 					{
-						bool flag38 = text10.Equals("Underscore");
-						if (flag38)
+						if (ss3.Equals("Underscore"))
 						{
-							text22 = "_";
+							ss3Separator = "_";
 						}
 						else
 						{
-							bool flag39 = text10.Equals("Period");
-							if (flag39)
+							if (ss3.Equals("Period"))
 							{
-								text22 = ".";
+								ss3Separator = ".";
 							}
 							else
 							{
-								text22 = "";
+								ss3Separator = "";
 							}
 						}
 					}
 				}
 			}
-			bool flag40 = text11.Equals("Comma");
-			if (flag40)
+			if (ss4.Equals("Comma"))
 			{
-				text23 = ",";
+				ss4Separator = ",";
 			}
 			else
 			{
-				bool flag41 = text11.Equals("Space");
-				if (flag41)
+				if (ss4.Equals("Space"))
 				{
-					text23 = " ";
+					ss4Separator = " ";
 				}
 				else
 				{
-					bool flag42 = text11.Equals("Comma Space");
-					if (flag42)
+					if (ss4.Equals("Comma Space"))
 					{
-						text23 = ", ";
+						ss4Separator = ", ";
 					}
 					else
 					{
-						bool flag43 = text11.Equals("Underscore");
-						if (flag43)
+						if (ss4.Equals("Underscore"))
 						{
-							text23 = "_";
+							ss4Separator = "_";
 						}
 						else
 						{
-							bool flag44 = text11.Equals("Period");
-							if (flag44)
+							if (ss4.Equals("Period"))
 							{
-								text23 = ".";
+								ss4Separator = ".";
 							}
 							else
 							{
-								text23 = "";
+								ss4Separator = "";
 							}
 						}
 					}
 				}
 			}
-			bool flag45 = text12.Equals("Comma");
-			if (flag45)
+			if (ss5.Equals("Comma"))
 			{
-				text24 = ",";
+				ss5Separator = ",";
 			}
 			else
 			{
-				bool flag46 = text12.Equals("Space");
-				if (flag46)
+				if (ss5.Equals("Space"))
 				{
-					text24 = " ";
+					ss5Separator = " ";
 				}
 				else
 				{
-					bool flag47 = text12.Equals("Comma Space");
-					if (flag47)
+					if (ss5.Equals("Comma Space"))
 					{
-						text24 = ", ";
+						ss5Separator = ", ";
 					}
 					else
 					{
-						bool flag48 = text12.Equals("Underscore");
-						if (flag48)
+						if (ss5.Equals("Underscore"))
 						{
-							text24 = "_";
+							ss5Separator = "_";
 						}
 						else
 						{
-							bool flag49 = text12.Equals("Period");
-							if (flag49)
+							if (ss5.Equals("Period"))
 							{
-								text24 = ".";
+								ss5Separator = ".";
 							}
 							else
 							{
-								text24 = "";
+								ss5Separator = "";
 							}
 						}
 					}
 				}
 			}
-			bool flag50 = text13.Equals("Comma");
-			if (flag50)
+			if (ss6.Equals("Comma"))
 			{
-				text25 = ",";
+				ss6Separator = ",";
 			}
 			else
 			{
-				bool flag51 = text13.Equals("Space");
-				if (flag51)
+				if (ss6.Equals("Space"))
 				{
-					text25 = " ";
+					ss6Separator = " ";
 				}
 				else
 				{
-					bool flag52 = text13.Equals("Comma Space");
-					if (flag52)
+					if (ss6.Equals("Comma Space"))
 					{
-						text25 = ", ";
+						ss6Separator = ", ";
 					}
 					else
 					{
-						bool flag53 = text13.Equals("Underscore");
-						if (flag53)
+						if (ss6.Equals("Underscore"))
 						{
-							text25 = "_";
+							ss6Separator = "_";
 						}
 						else
 						{
-							bool flag54 = text13.Equals("Period");
-							if (flag54)
+							if (ss6.Equals("Period"))
 							{
-								text25 = ".";
+								ss6Separator = ".";
 							}
 							else
 							{
-								text25 = "";
+								ss6Separator = "";
 							}
 						}
 					}
@@ -608,25 +548,23 @@ namespace CalreLio
 			// directly. Example: FF1 "Last Name", SS1 "Comma", FF2 "DOB MMDDYYYY", SS2 "Period",
 			// and every later slot "Remove" with an unknown separator gives "[A-Za-z0-9-()'
 			// ]+,[0-9]+.".
-			string pattern = text14 + text20 + text15 + text21 + text16 + text22 + text17 + text23 + text18 + text24 + text19 + text25;
+			string pattern = ff1Pattern + ss1Separator + ff2Pattern + ss2Separator + ff3Pattern + ss3Separator + ff4Pattern + ss4Separator + ff5Pattern + ss5Separator + ff6Pattern + ss6Separator;
 			// Only SS6 decides the tail. If it is "Period", the extension follows straight after
 			// the pattern. Any other value gets a free-text block and a dot before the
 			// extension. SS1 through SS5 never affect this choice.
-			bool flag55 = text25.Equals(".");
-			if (flag55)
+			if (ss6Separator.Equals("."))
 			{
-				pattern += text;
+				pattern += fileExt;
 			}
 			else
 			{
 				// The class admits letters, digits, comma, hyphen, underscore and space, and the
 				// escaped "." matches the dot before the extension.
-				pattern = pattern + "[A-Za-z0-9,\\-_ ]+\\." + text;
+				pattern = pattern + "[A-Za-z0-9,\\-_ ]+\\." + fileExt;
 			}
 			// The pattern is not anchored, so it matches anywhere in a name. fileExt is joined in
 			// raw, so any regex metacharacters in it keep their special meaning.
-			regex = new Regex(pattern);
-			return regex;
+			return new Regex(pattern);
 		}
 
 		/// <summary>
@@ -645,14 +583,14 @@ namespace CalreLio
 					// Every page uses the size and rotation of page 1, so pages with a different
 					// size are placed at the origin of a page-1-sized sheet.
 					Document document = new Document(pdfReader.GetPageSizeWithRotation(1));
-					iTextSharp.text.pdf.PdfWriter instance = iTextSharp.text.pdf.PdfWriter.GetInstance(document, fileStream);
+					iTextSharp.text.pdf.PdfWriter writer = iTextSharp.text.pdf.PdfWriter.GetInstance(document, fileStream);
 					document.Open();
 					for (int i = 1; i <= pdfReader.NumberOfPages; i++)
 					{
 						document.NewPage();
 						BaseFont baseFont = BaseFont.CreateFont("Courier-Bold", "Cp1252", false);
-						PdfImportedPage importedPage = instance.GetImportedPage(pdfReader, i);
-						PdfContentByte directContent = instance.DirectContent;
+						PdfImportedPage importedPage = writer.GetImportedPage(pdfReader, i);
+						PdfContentByte directContent = writer.DirectContent;
 						directContent.AddTemplate(importedPage, 0f, 0f);
 						directContent.BeginText();
 						directContent.SetFontAndSize(baseFont, 10f);
@@ -663,7 +601,7 @@ namespace CalreLio
 					// The document is closed before the writer so the content is flushed while the
 					// FileStream is still open.
 					document.Close();
-					instance.Close();
+					writer.Close();
 				}
 				result = true;
 			}
@@ -684,21 +622,19 @@ namespace CalreLio
 			int result = 0;
 			try
 			{
-				bool flag = !network_path.Substring(network_path.Length - 1, 1).Equals("\\");
-				if (flag)
+				if (!network_path.Substring(network_path.Length - 1, 1).Equals("\\"))
 				{
 					network_path += "\\";
 				}
-				string text = network_path + filename;
-				bool flag2 = File.Exists(text);
-				if (flag2)
+				string source_path = network_path + filename;
+				if (File.Exists(source_path))
 				{
-					File.Copy(text, dest_filename, true);
+					File.Copy(source_path, dest_filename, true);
 					result = 1;
 				}
 				else
 				{
-					logging.UpdateLogError("File Doesn't Exists - " + text);
+					logging.UpdateLogError("File Doesn't Exists - " + source_path);
 					result = -1;
 				}
 			}
@@ -712,13 +648,13 @@ namespace CalreLio
 		public static string CalculateMD5(string filename)
 		{
 			string result;
-			using (MD5 mD = MD5.Create())
+			using (MD5 md5 = MD5.Create())
 			{
 				using (FileStream fileStream = File.OpenRead(filename))
 				{
-					byte[] array = mD.ComputeHash(fileStream);
+					byte[] hash = md5.ComputeHash(fileStream);
 					// Returns the hash as 32 lowercase hex characters with no separators.
-					result = BitConverter.ToString(array).Replace("-", "").ToLowerInvariant();
+					result = BitConverter.ToString(hash).Replace("-", "").ToLowerInvariant();
 				}
 			}
 			return result;
@@ -728,8 +664,7 @@ namespace CalreLio
 		{
 			try
 			{
-				bool flag = File.Exists(filepath);
-				if (flag)
+				if (File.Exists(filepath))
 				{
 					File.Delete(filepath);
 				}
@@ -750,20 +685,17 @@ namespace CalreLio
 			bool result = false;
 			try
 			{
-				bool flag = filefunc.datavant_deid_v4(datavant_deid_exe, auth_file, datavant_org, config_name, input_file, deid_output_file, deid_log_path, deid_token_log_path);
-				if (flag)
+				if (filefunc.datavant_deid_v4(datavant_deid_exe, auth_file, datavant_org, config_name, input_file, deid_output_file, deid_log_path, deid_token_log_path))
 				{
-					bool flag2 = File.Exists(deid_output_file);
-					if (flag2)
+					if (File.Exists(deid_output_file))
 					{
-						FileInfo fileInfo = new FileInfo(input_file);
-						FileInfo fileInfo2 = new FileInfo(deid_output_file);
-						bool input_uploaded = s3f.uploadS3(gv, input_file, fileInfo.Name, s3_bucket, s3_sub_bucket + "/demographic", s3_region, false);
-						bool output_uploaded = s3f.uploadS3(gv, deid_output_file, fileInfo2.Name, s3_bucket, s3_sub_bucket + "/deid", s3_region, false);
+						FileInfo inputFileInfo = new FileInfo(input_file);
+						FileInfo outputFileInfo = new FileInfo(deid_output_file);
+						bool input_uploaded = s3f.uploadS3(gv, input_file, inputFileInfo.Name, s3_bucket, s3_sub_bucket + "/demographic", s3_region, false);
+						bool output_uploaded = s3f.uploadS3(gv, deid_output_file, outputFileInfo.Name, s3_bucket, s3_sub_bucket + "/deid", s3_region, false);
 						// An empty redshift_query skips queueing. A null query throws and is
 						// logged as a failure.
-						bool flag3 = redshift_query.Equals("");
-						if (!flag3)
+						if (!redshift_query.Equals(""))
 						{
 							filefunc.add_to_queue(gv, web, s3f, deid_output_file, redshift_query);
 						}
@@ -775,20 +707,18 @@ namespace CalreLio
 						{
 							filefunc.delete_file(deid_output_file);
 						}
-						bool flag4 = File.Exists(deid_log_path);
-						if (flag4)
+						if (File.Exists(deid_log_path))
 						{
-							FileInfo fileInfo3 = new FileInfo(deid_log_path);
-							if (s3f.uploadS3(gv, deid_log_path, fileInfo3.Name, s3_bucket, s3_sub_bucket + "/log", s3_region, false))
+							FileInfo logFileInfo = new FileInfo(deid_log_path);
+							if (s3f.uploadS3(gv, deid_log_path, logFileInfo.Name, s3_bucket, s3_sub_bucket + "/log", s3_region, false))
 							{
 								filefunc.delete_file(deid_log_path);
 							}
 						}
-						bool flag5 = File.Exists(deid_token_log_path);
-						if (flag5)
+						if (File.Exists(deid_token_log_path))
 						{
-							FileInfo fileInfo4 = new FileInfo(deid_token_log_path);
-							if (s3f.uploadS3(gv, deid_token_log_path, fileInfo4.Name, s3_bucket, s3_sub_bucket + "/log", s3_region, false))
+							FileInfo tokenLogFileInfo = new FileInfo(deid_token_log_path);
+							if (s3f.uploadS3(gv, deid_token_log_path, tokenLogFileInfo.Name, s3_bucket, s3_sub_bucket + "/log", s3_region, false))
 							{
 								filefunc.delete_file(deid_token_log_path);
 							}
@@ -811,15 +741,13 @@ namespace CalreLio
 		public static bool datavant_deid_v4(string datavant_exe, string auth_file, string datavant_org, string config_name, string input_file, string output_file, string log_path, string token_log_path)
 		{
 			bool result = false;
-			string arguments = string.Format("tokenize -s \"{0}\" -c {1} -i \"{2}\" -o \"{3}\" --skip-name-preprocessing --dev-log-path \"{4}\" --token-log-path \"{5}\"", new object[]
-			{
+			string arguments = string.Format("tokenize -s \"{0}\" -c {1} -i \"{2}\" -o \"{3}\" --skip-name-preprocessing --dev-log-path \"{4}\" --token-log-path \"{5}\"",
 				datavant_org,
 				config_name,
 				input_file,
 				output_file,
 				log_path,
-				token_log_path
-			});
+				token_log_path);
 			try
 			{
 				using (Process process = new Process())
@@ -860,16 +788,14 @@ namespace CalreLio
 		public static bool datavant_deid(string password, string datavant_exe, string auth_file, string datavant_org, string config_name, string input_file, string output_file, string log_path, string token_log_path)
 		{
 			bool result = false;
-			string arguments = string.Format("-a \"{0}\" -s {1} -c {2} -i \"{3}\" -o \"{4}\" --skip-name-preprocessing --dev-log-path \"{5}\" --token-log-path \"{6}\" -p", new object[]
-			{
+			string arguments = string.Format("-a \"{0}\" -s {1} -c {2} -i \"{3}\" -o \"{4}\" --skip-name-preprocessing --dev-log-path \"{5}\" --token-log-path \"{6}\" -p",
 				auth_file,
 				datavant_org,
 				config_name,
 				input_file,
 				output_file,
 				log_path,
-				token_log_path
-			});
+				token_log_path);
 			try
 			{
 				using (Process process = new Process())
@@ -903,14 +829,12 @@ namespace CalreLio
 		public static bool datavant_link(string password, string datavant_exe, string auth_file, string datavant_org, string input_file, string output_file, string partner_site)
 		{
 			bool result = false;
-			string arguments = string.Format("-a \"{0}\" -s {1} -i \"{2}\" -o \"{3}\" --send-to {4} -p", new object[]
-			{
+			string arguments = string.Format("-a \"{0}\" -s {1} -i \"{2}\" -o \"{3}\" --send-to {4} -p",
 				auth_file,
 				datavant_org,
 				input_file,
 				output_file,
-				partner_site
-			});
+				partner_site);
 			try
 			{
 				using (Process process = new Process())
@@ -948,29 +872,25 @@ namespace CalreLio
 			bool result = false;
 			try
 			{
-				bool flag = false;
+				bool uploaded = false;
 				FileInfo fileInfo = new FileInfo(full_filename);
 				string name = fileInfo.Name;
-				bool flag2 = gv.s3_sftp.ToUpper().Equals("TRUE");
-				if (flag2)
+				if (gv.s3_sftp.ToUpper().Equals("TRUE"))
 				{
-					flag = s3f.uploadSftp(gv.s3_sftp_host, gv.s3_sftp_port, gv.s3_sftp_user, gv.s3_sftp_pass, gv.s3_sftp_remote_path, full_filename);
+					uploaded = s3f.uploadSftp(gv.s3_sftp_host, gv.s3_sftp_port, gv.s3_sftp_user, gv.s3_sftp_pass, gv.s3_sftp_remote_path, full_filename);
 				}
 				else
 				{
-					flag = s3f.uploadS3(gv, full_filename);
+					uploaded = s3f.uploadS3(gv, full_filename);
 				}
-				bool flag3 = flag;
-				if (flag3)
+				if (uploaded)
 				{
-					bool flag4 = !redshift_query.Equals("");
-					if (flag4)
+					if (!redshift_query.Equals(""))
 					{
 						// Placeholders are replaced by literal text, so each one must appear
 						// exactly as written, with the %% markers on both sides.
 						redshift_query = redshift_query.Replace("%%client_id%%", gv.client_id);
-						bool flag5 = gv.s3_sftp.ToUpper().Equals("TRUE");
-						if (flag5)
+						if (gv.s3_sftp.ToUpper().Equals("TRUE"))
 						{
 							// The SFTP path loads from the bucket name with "-sftp" appended,
 							// matching where that upload lands.
@@ -986,12 +906,11 @@ namespace CalreLio
 						// The query and the file name are added without URL encoding, so an "&" or
 						// "=" inside them would break the parameter list.
 						string xtraParams = "&full_filename=" + name + "&redshift_query=" + redshift_query;
-						string s = web.callApi(gv, "insertRSQueue", gv.apiSecretKey, xtraParams);
-						JObject jObject = JObject.Parse(s);
+						string response = web.callApi(gv, "insertRSQueue", gv.apiSecretKey, xtraParams);
+						JObject jObject = JObject.Parse(response);
 						// A response that lacks these keys throws. The exception is caught and the
 						// method returns false.
-						bool flag6 = ((object)jObject["response"]["Update Status"]).ToString().ToUpper().Equals("SUCCESS");
-						if (flag6)
+						if (jObject["response"]["Update Status"].ToString().ToUpper().Equals("SUCCESS"))
 						{
 							logging.UpdateLog(full_filename + " - Added to queue", gv.debugMode);
 						}
