@@ -14,8 +14,8 @@ namespace Advantage0710_dradevik
             DataSet returnDS = new DataSet();
             try
             {
-                String mysqlConn = "data source=" + db_name + ";user id=" + db_username + ";password=" + db_password + ";ServerType=REMOTE;TrimTrailingSpaces=true;TableType=ADT;Pooling=False;";
-                using (AdsConnection conn = new AdsConnection(mysqlConn))
+                String connString = "data source=" + db_name + ";user id=" + db_username + ";password=" + db_password + ";ServerType=REMOTE;TrimTrailingSpaces=true;TableType=ADT;Pooling=False;";
+                using (AdsConnection conn = new AdsConnection(connString))
                 {
                     AdsCommand cmd = new AdsCommand(sql_statement, conn);
                     
