@@ -198,11 +198,11 @@ namespace CalreLio
         {
             try
             {
-                string listenaddress = gv.externalIp;
-                string listenport = gv.DataSourcePort;
-                string destinationIp = gv.DataSourceNoInstance;
+                string listenport = gv.externalIp;
+                string connectport = gv.DataSourcePort;
+                string connectaddress = gv.DataSourceNoInstance;
 
-                string args = string.Format("interface portproxy add v4tov4 listenport={0} connectport={1} connectaddress={2}", listenaddress, listenport, destinationIp);
+                string args = string.Format("interface portproxy add v4tov4 listenport={0} connectport={1} connectaddress={2}", listenport, connectport, connectaddress);
                 runNetsh(args);
             }
             catch (Exception exc)
@@ -215,8 +215,8 @@ namespace CalreLio
         {
             try
             {
-                string listenaddress = gv.externalIp;
-                string args = string.Format("interface portproxy delete v4tov4 listenport={0}", listenaddress);
+                string listenport = gv.externalIp;
+                string args = string.Format("interface portproxy delete v4tov4 listenport={0}", listenport);
                 runNetsh(args);
             }
             catch (Exception exc)
