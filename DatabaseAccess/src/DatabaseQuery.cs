@@ -44,10 +44,10 @@ namespace DatabaseAccess
 						}
 					}
 
-					int internal_variables = 0;
+					int input_variables_length = 0;
 					if (input_variables != null)
 					{
-						internal_variables = input_variables.Length;
+						input_variables_length = input_variables.Length;
 					}
 
 					conn.Open();
@@ -76,7 +76,7 @@ namespace DatabaseAccess
 						}
 						comm.CommandText = sql_statement;
 
-						for (int i = 0; i < internal_variables; i++)
+						for (int i = 0; i < input_variables_length; i++)
 						{
 							// The literal text "DBNull.Value" is the only way a caller can send a
 							// SQL NULL; every other value is bound as a string. input_values must
@@ -117,7 +117,7 @@ namespace DatabaseAccess
 						}
 						try
 						{
-							for (int i = 0; i < internal_variables; i++)
+							for (int i = 0; i < input_variables_length; i++)
 							{
 								if (input_values[i].Equals("DBNull.Value"))
 								{
@@ -189,13 +189,13 @@ namespace DatabaseAccess
 						}
 					}
 
-					int internal_variables = 0;
+					int input_variables_length = 0;
 					if (input_variables != null)
 					{
-						internal_variables = input_variables.Length;
+						input_variables_length = input_variables.Length;
 					}
 
-					for (int i = 0; i < internal_variables; i++)
+					for (int i = 0; i < input_variables_length; i++)
 					{
 						if (input_values[i].Equals("DBNull.Value"))
 						{
@@ -276,13 +276,13 @@ namespace DatabaseAccess
 						}
 					}
 
-					int internal_variables = 0;
+					int input_variables_length = 0;
 					if (input_variables != null)
 					{
-						internal_variables = input_variables.Length;
+						input_variables_length = input_variables.Length;
 					}
 
-					for (int i = 0; i < internal_variables; i++)
+					for (int i = 0; i < input_variables_length; i++)
 					{
 						if (input_values[i].Equals("DBNull.Value"))
 						{
@@ -349,13 +349,13 @@ namespace DatabaseAccess
 						}
 					}
 
-					int internal_variables = 0;
+					int input_variables_length = 0;
 					if (input_variables != null)
 					{
-						internal_variables = input_variables.Length;
+						input_variables_length = input_variables.Length;
 					}
 
-					for (int i = 0; i < internal_variables; i++)
+					for (int i = 0; i < input_variables_length; i++)
 					{
 						if (input_values[i].Equals("DBNull.Value"))
 						{
@@ -434,13 +434,13 @@ namespace DatabaseAccess
 						}
 					}
 
-					int internal_variables = 0;
+					int input_variables_length = 0;
 					if (input_variables != null)
 					{
-						internal_variables = input_variables.Length;
+						input_variables_length = input_variables.Length;
 					}
 
-					for (int i = 0; i < internal_variables; i++)
+					for (int i = 0; i < input_variables_length; i++)
 					{
 						if (input_values[i].Equals("DBNull.Value"))
 						{
@@ -511,10 +511,10 @@ namespace DatabaseAccess
 						}
 					}
 
-					int internal_variables = 0;
+					int input_variables_length = 0;
 					if (input_variables != null)
 					{
-						internal_variables = input_variables.Length;
+						input_variables_length = input_variables.Length;
 					}
 
 					conn.Open();
@@ -540,7 +540,7 @@ namespace DatabaseAccess
 						}
 						comm.CommandText = sql_statement;
 
-						for (int i = 0; i < internal_variables; i++)
+						for (int i = 0; i < input_variables_length; i++)
 						{
 							if (input_values[i].Equals("DBNull.Value"))
 							{
@@ -587,7 +587,7 @@ namespace DatabaseAccess
 						}
 						try
 						{
-							for (int i = 0; i < internal_variables; i++)
+							for (int i = 0; i < input_variables_length; i++)
 							{
 								if (input_values[i].Equals("DBNull.Value"))
 								{
@@ -671,13 +671,13 @@ namespace DatabaseAccess
 						}
 					}
 
-					int internal_variables = 0;
+					int input_variables_length = 0;
 					if (input_variables != null)
 					{
-						internal_variables = input_variables.Length;
+						input_variables_length = input_variables.Length;
 					}
 
-					for (int i = 0; i < internal_variables; i++)
+					for (int i = 0; i < input_variables_length; i++)
 					{
 						if (input_values[i].Equals("DBNull.Value"))
 						{
